@@ -1,0 +1,234 @@
+using System;
+using System.Runtime.CompilerServices;
+using Godot;
+
+namespace MagicPixelEngine;
+
+/// 2D ring buffer that never moves its data.
+/// Worldspace   = buffer position + Origin            // public API speaks these
+/// Origin       = integer offset of the window; indices wrap via bit-masks.
+
+public sealed class SlidingBuffer
+{
+    public delegate void PixelRemovedHandler(MagicPixel removedPix);
+    public delegate void PixelReplacedHandler(MagicPixel oldPix, MagicPixel newPix);
+
+    /// <summary>Fires when a pixel is replaced in a cell by another pixel.</summary>
+    public event PixelReplacedHandler PixelReplaced;
+
+    /// <summary>Fires when a pixel is removed from a cell.</summary>
+    public event PixelRemovedHandler PixelRemoved;
+
+    // -----------------------------------------------------------------
+    // Public API
+    // -----------------------------------------------------------------
+    public int Width  { get; }
+    public int Height { get; }
+
+
+    /// <summary>Current ring offset (inclusive, in world cells).</summary>
+    public (int originX, int originY) Origin => (_originX, _originY);
+
+    /// <summary>Logical rectangle covered by the buffer in world coordinates.</summary>
+    public Rect2I Bounds => new(_originX, _originY, Width, Height);
+
+    public ref Cell this[int wx, int wy]
+    {
+        [MethodImpl(MethodImplOptions.AggressiveInlining)] get => ref At(wx, wy);
+    }
+
+    private readonly Cell[] _cells;          // Single dense array
+    private readonly DirtyPixelTracker _tracker;
+
+    // Bit-mask and shifts for ultra-fast index calculations without divisions or multiplications
+    private readonly int _maskX;
+    private readonly int _maskY;
+    private readonly int _shiftX;
+
+    private int _originX;
+    private int _originY;
+
+    /// <param name="width">Buffer width in pixels (default 512). Must be a power of two.</param>
+    /// <param name="height">Buffer height in pixels (default 512). Must be a power of two.</param>
+    /// <param name="startWX">Initial world-space origin X.</param>
+    /// <param name="startWY">Initial world-space origin Y.</param>
+    /// <exception cref="ArgumentException">Thrown when width or height is not a power of two.</exception>
+    public SlidingBuffer(DirtyPixelTracker tracker, int width = 512, int height = 512, int startWX = 0, int startWY = 0)
+    {
+        _tracker = tracker ?? throw new ArgumentNullException(nameof(tracker));
+
+        // Guard: bit-mask arithmetic requires power-of-two dimensions.
+        if ((width & (width - 1)) != 0 || (height & (height - 1)) != 0)
+            throw new ArgumentException("SlidingBuffer size must be power-of-two.");
+
+        Width  = width;
+        Height = height;
+
+        _maskX = width - 1;
+        _maskY = height - 1;
+        _shiftX = System.Numerics.BitOperations.Log2((uint)width);
+
+        _originX = startWX;
+        _originY = startWY;
+
+        _cells = new Cell[Width * Height];
+    }
+
+    // -----------------------------------------------------------------
+    // Accessors
+    // -----------------------------------------------------------------
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public ref Cell At(int wx, int wy) => ref _cells[GetIndex(wx, wy)];
+
+    /// <summary>Translate world coords to 1-D buffer index (0 .. Width*Height-1).</summary>
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public int GetIndex(int wx, int wy)
+    {
+        // Subtracting the origin and masking wraps any world coordinate into the ring. With origin
+        // 512 and width 512, wx 1030 maps to x 6. Out-of-window coordinates alias onto live cells,
+        // so callers check InBounds first.
+        int x = (wx - _originX) & _maskX;
+        int y = (wy - _originY) & _maskY;
+        // The row shift replaces y*Width. With width 512 the shift is 9, so (6,2) becomes index
+        // 1030.
+        return (y << _shiftX) | x;
+    }
+    
+    /// <summary>Returns true if the cell has no matter.</summary>
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public bool IsEmpty(int wx, int wy) => At(wx, wy).IsEmpty;
+
+    /// <summary>Marks a pixel as dirty at the end of the current frame.</summary>
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public void TrackPixelChange(int bufferIndex) => _tracker.Add(bufferIndex);
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public void TrackPixelChange(int wx, int wy)
+    {
+        int index = GetIndex(wx, wy);
+
+        // Track O(1) change for the renderer
+        TrackPixelChange(index);
+    }
+    public void DetachPixel(int wx, int wy, MagicPixel pix)
+    {
+        int index = GetIndex(wx, wy);
+        ref Cell cell = ref _cells[index];
+
+        var prev = pix.Parent;
+        var next = pix.Child;
+
+        // This unlinks pix from the doubly linked stack in the cell. With no parent, pix was the
+        // head, so the cell now points at its child.
+        if (prev != null)
+            prev.Child = next;
+        else
+            cell.Pixel = next;
+
+        if (next != null)
+            next.Parent = prev;
+
+        // The detached pixel's links are cleared so it can be reinserted elsewhere without
+        // carrying stale neighbours.
+        pix.Parent = pix.Child = null;
+
+        TrackPixelChange(index);
+    }
+
+    // -----------------------------------------------------------------
+    // Sliding / shifting API
+    // -----------------------------------------------------------------
+
+    /// <summary>
+    /// Shifts the window by (dx,dy).  
+    /// The loader callback is invoked for
+    /// each freshly-exposed strip of world space.
+    /// </summary>
+    public void Slide(int dx, int dy, Action<int, int, int, bool> loader = null)
+    {
+        if (dx == 0 && dy == 0) return;
+        
+        if (dx != 0)
+        {
+            int sgnX = Math.Sign(dx);
+            // Only whole 512-pixel strips are reloaded and cleared. A dx smaller than 512 moves
+            // the origin without clearing anything. This assumes strips of exactly 512 wide, equal
+            // to the default Width.
+            int stripsX = Math.Abs(dx) >> 9;   // 512 = 2^9
+            // The origin moves before the strips are computed, so strip positions are relative to
+            // the new window. For a positive shift, the newest strip is the rightmost 512 columns.
+            _originX += dx;
+
+            for (int i = 0; i < stripsX; i++)
+            {
+                int wxStrip = sgnX > 0
+                    ? _originX + Width - ((i + 1) << 9)
+                    : _originX + (i << 9);
+
+                // Masking the strip's world X gives its starting buffer column, because strip
+                // positions are multiples of 512 from the origin.
+                int baseX = wxStrip & _maskX;
+
+                if (loader != null)
+                    loader(wxStrip, _originY, baseX, true);
+
+                // This clears one column per row by stepping the index by Width. It clears only
+                // column baseX, not the full strip width.
+                for (int y = 0, idx = baseX; y < Height; y++, idx += Width)
+                {
+                    _cells[idx] = default;
+                }
+            }
+        }
+
+        if (dy != 0)
+        {
+            int sgnY = Math.Sign(dy);
+            int stripsY = Math.Abs(dy) >> 9;
+            _originY += dy;
+
+            for (int i = 0; i < stripsY; i++)
+            {
+                int wyStrip = sgnY > 0
+                    ? _originY + Height - ((i + 1) << 9)
+                    : _originY + (i << 9);
+
+                int baseY = wyStrip & _maskY;
+
+                if (loader != null)
+                    loader(_originX, wyStrip, baseY, false);
+
+                // Row strips are contiguous in memory, so a single Array.Clear of Width cells
+                // wipes the row at baseY.
+                long baseIdx = ((long)baseY << _shiftX);
+                Array.Clear(_cells, (int)baseIdx, Width);
+            }
+        }
+    }
+
+
+    public void Reset()
+    {
+        // apaga de uma vez todo o array em vez de um laço InBounds
+        Array.Clear(_cells, 0, _cells.Length);
+    }
+
+    // -----------------------------------------------------------------
+    // Bounds helpers
+    // -----------------------------------------------------------------
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public bool InBounds(int wx, int wy)
+    =>  (uint)(wx - _originX) < (uint)Width &&
+        (uint)(wy - _originY) < (uint)Height;
+
+    /// <summary>Mark non-empty pixels as dirty.</summary>
+    public void MarkAllNonEmptyDirty()
+    {
+        // Only occupied cells are marked, so empty cells keep whatever texture state they already
+        // had.
+        for (int i = 0; i < _cells.Length; i++)
+        {
+            if (!_cells[i].IsEmpty)
+                _tracker.Add(i);
+        }
+    }
+}

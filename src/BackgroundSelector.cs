@@ -1,4 +1,5 @@
 using Godot;
+using MagicPixel.Godot;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -176,10 +177,10 @@ public partial class BackgroundSelector : PanelContainer
 				if (string.IsNullOrEmpty(id))
 					id = $"background_{i}";
 				yield return new BackgroundInfo(
-					id: id,
-					texture: tex,
-					icon: tex,
-					locked: false
+					Id: id,
+					Texture: tex,
+					Icon: tex,
+					Locked: false
 				);
 			}
 			yield break;

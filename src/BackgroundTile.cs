@@ -1,4 +1,5 @@
 using Godot;
+using MagicPixel.Godot;
 using System;
 
 public partial class BackgroundTile : VBoxContainer

@@ -12,7 +12,7 @@ using MagicPixelEngine;
 public sealed class ParticlePathSet
 {
     public readonly Dictionary<int, Dictionary<string, Vector2I?[]>> Tracks;
-    public readonly Dictionary<string, (int, int)> AnimRanges;
+    public readonly Dictionary<string, (int start, int end)> AnimRanges;
     public readonly Dictionary<int, Recipe> Recipes;
     public readonly List<int> ColourOrder;
     public readonly Dictionary<int, string> RgbSourceSection;

@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>
-/// Stored in a ushort pixel field, so flags from bit 16 up do not fit there.
+/// Stored in the uint MagicData.Flags field, so every bit up to 31 fits there.
 /// </summary>
 [Flags]
 public enum PixelFlags : uint
@@ -28,5 +28,14 @@ public enum PixelFlags : uint
     IsBurnt = 1 << 17,
     NoTexture = 1 << 18,
     IsStatic = 1 << 19,
-    IsDestroyed = 1 << 20
+    IsDestroyed = 1 << 20,
+    EmitsLight = 1 << 21,
+    NON_ENTITY_PIXEL = 1 << 22,
+
+    // Names other files use for the members above.
+    WET = IsWet,
+    BURNT = IsBurnt,
+    HARD_TO_REMOVE = NoTexture,
+    LastMovementHorizontal = LastMoveHorizontal,
+    MarkedForDeletion = IsDestroyed
 }

@@ -82,6 +82,6 @@ public partial class SettingsMenu : Control
     
     private void OnBackPressed()
     {
-        GetTree().ChangeSceneToFile("res://scenes/MainMenu.tscn");
+        GetNode<GameFlow>("/root/GameFlow").GoToStartMenu();
     }
 }

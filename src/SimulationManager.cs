@@ -14,6 +14,7 @@ public partial class SimulationManager : Node
 
     // Screen-dependent exports
     [Export] public int TargetFps { get; set; } = 60;
+    [Export] public MaterialDatabase MaterialDatabase { get; set; }
 
     // Node references
     private TextureRect _backgroundDisplay;
@@ -191,6 +192,7 @@ public partial class SimulationManager : Node
 
         // Compute the mask & sim size BEFORE anything else
         InitializeScreenDependents();
+        MagicPixelFactory.Initialize(MaterialDatabase);
 
         Frame = 0;
         // Negative values become 0, which Godot treats as no frame cap.
@@ -244,6 +246,8 @@ public partial class SimulationManager : Node
         // Create entity manager
         _entityManager = new EntityManager(_simulation);
         AddChild(_entityManager);
+        AddChild(new CloudManager(_simulation.EntityManager, _simulation));
+        AddChild(new EntityLoader { EntityManager = _simulation.EntityManager });
 
         // The first update runs with Frame 0, leaving Frame at 1. It runs before IsInitialized and
         // the Initialized signal, so listeners see an updated simulation.
@@ -457,11 +461,9 @@ public partial class SimulationManager : Node
         LevelSpawner.SpawnFromTextures(
             levelInstance,
             _simulation,
-            defaultColorIntensity: 0.1f,
-            useTileBasedSpawn: true,
-            spawnOffsetOneTime: false,
-            manualOffset: spawnOffset
+            spawnOffset: null
         );
+        LevelSpawner.SpawnLevel(levelInstance, _simulation);
 
         // Force simulation to render everything
         _simulation.ForceRender();

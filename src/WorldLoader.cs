@@ -18,7 +18,8 @@ public partial class WorldLoader : Node
         // The level is parented here only while its contents are spawned, then queued for freeing
         // at the end of the frame.
         AddChild(level);
-        LevelSpawner.SpawnFromTextures(level, simulation, spawnTiles:true);
+        LevelSpawner.SpawnFromTextures(level, simulation);
+        LevelSpawner.SpawnLevel(level, simulation);
 
         // Limpa a cena
         level.QueueFree();

@@ -82,7 +82,7 @@ public partial class CloudEntity : Entity
                 PixelEntry entry = new(steamPixel, pos, spawnOrder);
 
                 // Steam placed here is marked with NON_ENTITY_PIXEL.
-                steamPixel.Data.Flags |= MagicPixel.PixelFlags.NON_ENTITY_PIXEL;
+                steamPixel.Data.Flags |= (uint)PixelFlags.NON_ENTITY_PIXEL;
 
                 if (PixelPlacer.TryPlace(steamPixel, buffer, pos.X, pos.Y))
                 {

@@ -191,12 +191,12 @@ namespace MagicPixelEngine
 
                 case "dynamite":
                     entity = new DynamiteEntity(def.Position, _sim,
-                        bodyTexturePath: props.BodySpritePath ?? "res://art/textures/sprites/dynamite/DYNAMITE.png",
-                        fuseTexturePath: props.FuseSpritePath ?? "res://art/textures/sprites/dynamite/WOOD.png",
-                        fuseMaterialType: MaterialType.DYNAMITE,
+                        bodySpritePath: props.BodySpritePath ?? "res://art/textures/sprites/dynamite/DYNAMITE.png",
+                        fuseSpritePath: props.FuseSpritePath ?? "res://art/textures/sprites/dynamite/WOOD.png",
+                        materialForPhysics: MaterialType.DYNAMITE,
                         fuseTime: props.FuseTime ?? 4.0f,
-                        boomRadius: props.ExplosionRadius ?? 50,
-                        boomForce: props.ExplosionForce ?? 500f);
+                        explosionRadius: props.ExplosionRadius ?? 50,
+                        explosionForce: props.ExplosionForce ?? 500f);
                     break;
 
                 case "npc_guard":

@@ -13,8 +13,7 @@ public static class MagicPixelExtensions
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static bool HasFlag(this MagicPixel pixel, PixelFlags flag)
     {
-        // True only when all bits of flag are set; the cast assumes the flags in use fit in the
-        // low 16 bits of the stored ushort.
-        return (pixel.Data.Flags & (ushort)flag) == (ushort)flag;
+        // True only when all bits of flag are set; the uint cast keeps the flags from bit 16 up.
+        return (pixel.Data.Flags & (uint)flag) == (uint)flag;
     }
 }

@@ -165,7 +165,7 @@ public static class MagicPixelFactory
 
 	// 2) flags
 	var flags = blueprint.Flags;
-	data.Flags = (ushort)flags;
+	data.Flags = (uint)flags;
 
 	// 3) cor + fogo, se precisar
 	Color finalColor;

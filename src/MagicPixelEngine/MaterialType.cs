@@ -79,6 +79,17 @@ namespace MagicPixelEngine
         WOOD = 32,
         RED_SLIME_ICE = 33,
         EXPLOSION = 34,
-        METAL = 35
+        METAL = 35,
+        ALCOHOL = 36,
+        POISON = 37,
+        GUNPOWDER = 38,
+        SPORE = 39,
+        GRASS = 40,
+        BRIMSTONE = 41,
+        DYNAMITE = 42,
+
+        // No material, like EMPTY.
+        AIR = EMPTY,
+        BLANK = EMPTY
     }
 }

@@ -506,7 +506,7 @@ namespace MagicPixelEngine
 
             // Given the pixel flag for MarkedForDeletion, the StepPhase will release it back to the pool safely at the end of the frame,
             // while the rest of the simulation can continue using it since it's still alive in memory until the end of the frame.
-            _pixelToDestroy.Data.Flags |= PixelFlags.MarkedForDeletion;
+            _pixelToDestroy.Data.Flags |= (uint)PixelFlags.MarkedForDeletion;
 
             return ActionResult.Consumed;
         }

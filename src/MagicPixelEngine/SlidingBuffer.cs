@@ -206,6 +206,23 @@ public sealed class SlidingBuffer
     }
 
 
+    /// <summary>
+    /// Shifts the window by whole 512-pixel fragments so that it holds (wx, wy).
+    /// Returns true when (wx, wy) lies inside the window afterwards.
+    /// </summary>
+    public bool EnsureBufferCovers(int wx, int wy)
+    {
+        // Both values are measured in 512-pixel units. The slide is always a multiple of 512, so
+        // the origin stays on a fragment boundary and Slide clears whole strips.
+        int dxChunks = (wx >> 9) - (_originX >> 9);
+        int dyChunks = (wy >> 9) - (_originY >> 9);
+
+        if (dxChunks != 0 || dyChunks != 0)
+            Slide(dxChunks * 512, dyChunks * 512);
+
+        return InBounds(wx, wy);
+    }
+
     public void Reset()
     {
         // apaga de uma vez todo o array em vez de um laço InBounds

@@ -31,7 +31,7 @@ namespace MagicPixelEngine
             int moveDistance = pixel.Data.StateParam;
             // Read before any move, because TryMoveAndSetFlag rewrites this flag once a move
             // succeeds.
-            bool wasHorizontal = (pixel.Data.Flags & PixelFlags.LastMovementHorizontal) != 0;
+            bool wasHorizontal = (pixel.Data.Flags & (uint)PixelFlags.LastMovementHorizontal) != 0;
 
             // 1. If the pixel falls vertically.       
             int verticalDistance = moveDistance + GD.RandRange(0, 1); // Increase fall distance by random 0-1
@@ -76,7 +76,7 @@ namespace MagicPixelEngine
             }
 
             // 5. Settle: Could not move. Clear flag and wait to be stimulated again.
-            pixel.Data.Flags &= ~PixelFlags.LastMovementHorizontal;
+            pixel.Data.Flags &= ~(uint)PixelFlags.LastMovementHorizontal;
             // A false return leaves the pixel idle until something else schedules it again.
             return false;
         }
@@ -116,11 +116,11 @@ namespace MagicPixelEngine
                 // If the move was successful, set or clear the flag based on the direction of movement.
                 if (wasHorizontal)
                 {
-                    pixel.Data.Flags |= PixelFlags.LastMovementHorizontal;
+                    pixel.Data.Flags |= (uint)PixelFlags.LastMovementHorizontal;
                 }
                 else
                 {
-                    pixel.Data.Flags &= ~PixelFlags.LastMovementHorizontal;
+                    pixel.Data.Flags &= ~(uint)PixelFlags.LastMovementHorizontal;
                 }
                 return true;
             }

@@ -47,11 +47,11 @@ namespace MagicPixelEngine
                 // If the move was successful, set or clear the flag based on the direction of movement.
                 if (wasHorizontal)
                 {
-                    pixel.Data.Flags |= PixelFlags.LastMovementHorizontal;
+                    pixel.Data.Flags |= (uint)PixelFlags.LastMovementHorizontal;
                 }
                 else
                 {
-                    pixel.Data.Flags &= ~PixelFlags.LastMovementHorizontal;
+                    pixel.Data.Flags &= ~(uint)PixelFlags.LastMovementHorizontal;
                 }
                 return true;
             }

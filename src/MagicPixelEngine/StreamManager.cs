@@ -119,17 +119,5 @@ public sealed class StreamManager
     /// aligned and wrapped around the player's focus point.
     /// </summary>
     public void EnsureBufferCoversFocus(Vector2I focusWorldPos)
-    {
-        int fx = focusWorldPos.X >> 9;
-        int fy = focusWorldPos.Y >> 9;
-
-        // Both values are measured in 512-pixel units. The slide is always a multiple of 512, so
-        // the origin stays on a fragment boundary and Slide clears whole strips.
-        int dxChunks = fx - (_sim.Buffer.Origin.originX >> 9);
-        int dyChunks = fy - (_sim.Buffer.Origin.originY >> 9);
-
-        if (dxChunks == 0 && dyChunks == 0) return;
-
-        _sim.Buffer.Slide(dxChunks * 512, dyChunks * 512);
-    }
+        => _sim.Buffer.EnsureBufferCovers(focusWorldPos.X, focusWorldPos.Y);
 }

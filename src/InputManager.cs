@@ -78,7 +78,7 @@ public partial class InputManager : Node
 
     private static void Fire(string action, Action handler)
     {
-        if (Input.IsActionPressed(action))
+        if (Input.IsActionJustPressed(action))
             handler?.Invoke();
     }
 
@@ -106,6 +106,6 @@ public partial class InputManager : Node
         _lastMouse = mouse;
 
         // Recomputed every frame, so a camera pan or zoom moves the world aim under a still pointer.
-        AimPosition = _aimScreen;
+        AimPosition = viewport.CanvasTransform.AffineInverse() * _aimScreen;
     }
 }

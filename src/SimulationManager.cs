@@ -461,7 +461,7 @@ public partial class SimulationManager : Node
         LevelSpawner.SpawnFromTextures(
             levelInstance,
             _simulation,
-            spawnOffset: null
+            spawnOffset: spawnOffset
         );
         LevelSpawner.SpawnLevel(levelInstance, _simulation);
 

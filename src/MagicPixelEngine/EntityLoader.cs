@@ -42,9 +42,9 @@ namespace MagicPixelEngine
 
             GD.Print($"Loading entities from {SceneFilePath}...");
 
-            var options = new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+            var options = new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true, IncludeFields = true };
             // Property names match regardless of case, so "position" and "Position" in the file
-            // both bind.
+            // both bind. Fields are included because Godot's vectors hold X and Y as fields.
             var sceneDef = System.Text.Json.JsonSerializer.Deserialize<SceneDefinition>(jsonText, options);
 
             if (sceneDef?.Entities == null)

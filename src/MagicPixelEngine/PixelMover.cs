@@ -9,7 +9,8 @@ public static class PixelMover
     /// Returns the action for moving <paramref name="pixel"/> from (fromX, fromY) into
     /// (toX, toY) without executing it, or null when no move is possible: the target is out of
     /// the simulation, its head pixel is a static solid (terrain, a body), or ActionLUT gives
-    /// None for the pixel against that head. An empty target cell takes the pixel as its head.
+    /// None for the pixel against a pixel of its chain. An empty target cell takes the pixel as
+    /// its head.
     /// </summary>
     public static IAction ProbeForAction(MagicPixel pixel, SlidingBuffer buffer, int fromX, int fromY, int toX, int toY)
     {
@@ -23,6 +24,15 @@ public static class PixelMover
 
         if (target.HasFlag(PixelFlags.IsStatic | PixelFlags.IsSolid))
             return null;
+
+        // The head picks the action, but a pixel further down that the moving pixel has no action
+        // with blocks the cell too: joined below it, a pixel of its own material would be destroyed
+        // as a redundant child (MagicPixel.UpdatePixelState), e.g. sand falling into wet sand.
+        for (MagicPixel below = target.Child; below != null; below = below.Child)
+        {
+            if (ActionLUT.Resolve(pixel, below) == ActionType.None)
+                return null;
+        }
 
         return ActionLUT.Resolve(pixel, target) switch
         {

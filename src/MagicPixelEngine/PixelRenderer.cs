@@ -158,10 +158,13 @@ namespace MagicPixelEngine
             // processa SSD do tracker
             _tracker.ProcessAndClear(i =>
             {
-                // The tracker hands out row-major linear indexes: with w = 100, i = 250 gives x =
-                // 50, y = 2.
-                int x = i % w;
-                int y = i / w;
+                // The tracker hands out the buffer's indexes, rows of 512 cells from the buffer's
+                // origin: i = 1030 is world (origin.X + 6, origin.Y + 2). Cells outside the w x h
+                // screen are not drawn.
+                int x = _buffer.Origin.originX + (i & Globals.FragmentMask);
+                int y = _buffer.Origin.originY + (i >> Globals.FragmentShift);
+                if ((uint)x >= (uint)w || (uint)y >= (uint)h)
+                    return;
 
                 // lê célula
                 ref readonly Cell c = ref _buffer.At(x, y);
@@ -174,7 +177,7 @@ namespace MagicPixelEngine
 
                 // Each pixel takes 4 bytes in both buffers, so the same offset is used for colour
                 // and attributes.
-                int idx = i << 2; // *4
+                int idx = (y * w + x) << 2; // *4
                 byte r8 = ToByte(color.R);
                 byte g8 = ToByte(color.G);
                 byte b8 = ToByte(color.B);

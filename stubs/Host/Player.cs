@@ -12,7 +12,7 @@ namespace MagicPixel.Host;
 
 public static class Player
 {
-	public const double FrameTime = 1.0 / 60.0;
+	private const double FrameTime = 1.0 / 60.0;
 
 	/// <summary>The running game's tree, null before Boot and after Quit.</summary>
 	public static SceneTree Tree { get; private set; }
@@ -105,7 +105,7 @@ public static class Player
 	/// <summary>
 	/// Writes the simulation's texture, the image the Main scene's Sprite2D shows, as a PNG.
 	/// </summary>
-	public static void Screenshot(string pngPath)
+	private static void Screenshot(string pngPath)
 	{
 		var sprite = Tree.CurrentScene.GetNode<Sprite2D>("Sprite2D");
 		sprite.Texture.GetImage().SavePng(Path.GetFullPath(pngPath));
@@ -130,7 +130,7 @@ public static class Player
 	/// The folder holding MagicPixel.sln, looked for upwards from the current directory, then from
 	/// this program's location.
 	/// </summary>
-	public static string FindRepositoryRoot()
+	private static string FindRepositoryRoot()
 	{
 		foreach (string start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
 		{

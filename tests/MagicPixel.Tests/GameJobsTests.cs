@@ -274,7 +274,7 @@ public sealed class GameJobsTests : IDisposable
 	}
 
 	[Fact]
-	public void SceneEntitiesSpawnAndTheAvatarWalksWithTheMoveActions()
+	public void SceneEntitiesSpawnFallAndTheAvatarWalksAndJumpsWithTheActions()
 	{
 		var entities = Sim.EntityManager.GetEntities();
 		Assert.Equal(6, entities.Count(e => e is not CloudEntity));
@@ -289,6 +289,10 @@ public sealed class GameJobsTests : IDisposable
 		Do("press move_right", "frames 60", "release move_right");
 		Assert.True(rat.GetCameraFocusPosition().Y > ratY);
 		Assert.True(avatar.GetCameraFocusPosition().X > avatarX);
+
+		float groundY = avatar.GetCameraFocusPosition().Y;
+		Do("press jump", "frames 4");
+		Assert.True(avatar.GetCameraFocusPosition().Y < groundY);
 	}
 
 	[Fact]

@@ -2,6 +2,8 @@
 // state (playing flag, position, volumes, buses); nothing makes a sound.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Text.RegularExpressions;
 
 namespace Godot
 {
@@ -52,21 +54,26 @@ namespace Godot
 
 	public static class AudioServer
 	{
-		// Only the master bus exists until more are added (no bus layout ships with the project).
-		private static readonly List<(string Name, float VolumeDb)> Buses = new() { ("Master", 0f) };
+		// The buses of the project's bus layout, res://default_bus_layout.tres, which the engine reads
+		// at start; without one only the master bus exists.
+		private static List<(string Name, float VolumeDb)> _buses;
+		private static List<(string Name, float VolumeDb)> Buses => _buses ??= LoadBusLayout();
 
-		public static int BusCount => Buses.Count;
-
-		public static void AddBus(int atPosition = -1)
+		private static List<(string Name, float VolumeDb)> LoadBusLayout()
 		{
-			var bus = ($"New Bus {Buses.Count}", 0f);
-			if (atPosition < 0 || atPosition >= Buses.Count)
-				Buses.Add(bus);
-			else
-				Buses.Insert(atPosition, bus);
+			var buses = new List<(string Name, float VolumeDb)> { ("Master", 0f) };
+			string path = ProjectSettings.GlobalizePath("res://default_bus_layout.tres");
+			if (!File.Exists(path))
+				return buses;
+			foreach (Match bus in Regex.Matches(File.ReadAllText(path), @"^bus/(\d+)/name = &""([^""]*)""", RegexOptions.Multiline))
+			{
+				int index = int.Parse(bus.Groups[1].Value);
+				while (buses.Count <= index)
+					buses.Add(("", 0f));
+				buses[index] = (bus.Groups[2].Value, 0f);
+			}
+			return buses;
 		}
-
-		public static void SetBusName(int busIdx, string name) => Buses[busIdx] = (name, Buses[busIdx].VolumeDb);
 
 		public static int GetBusIndex(StringName busName) => Buses.FindIndex(bus => bus.Name == (string)busName);
 

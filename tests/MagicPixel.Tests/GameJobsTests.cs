@@ -305,6 +305,7 @@ public sealed class GameJobsTests : IDisposable
 		{
 			Do("slider SettingsMenu/VBoxContainer/MusicVolume/HSlider 0.25", "click SettingsMenu/VBoxContainer/Fullscreen");
 			Assert.Equal(DisplayServer.WindowMode.Fullscreen, DisplayServer.WindowGetMode());
+			Assert.Equal(Mathf.LinearToDb(0.25f), AudioServer.GetBusVolumeDb(AudioServer.GetBusIndex("music")));
 			var saved = new ConfigFile();
 			saved.Load("user://settings.cfg");
 			Assert.Equal(0.25f, (float)saved.GetValue("audio", "music_volume"));

@@ -46,7 +46,7 @@ public sealed class LevelSelectorTests : IDisposable
 
 	private static void PaintSand()
 	{
-		Vector2 screen = Player.Tree.Root.CanvasTransform * new Vector2(20.5f, 20.5f);
+		Vector2 screen = Player.Tree.Root.CanvasTransform * new Vector2(300.5f, 90.5f);
 		Main.GetNode<Brush>("Brush").SetMaterial(MaterialType.SAND);
 		Do(FormattableString.Invariant($"pointer {screen.X} {screen.Y}"), "press use_card_1", "frames 1", "release use_card_1");
 		Assert.True(Count(MaterialType.SAND) > 0);

@@ -8,38 +8,20 @@ namespace Godot
 	{
 		None = 0,
 		Range = 1,
-		Enum = 2,
-		Flags = 6,
 		File = 13,
-		Dir = 14,
 		ResourceType = 17,
-		MultilineText = 18,
 	}
 
 	[AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
 	public sealed class ExportAttribute : Attribute
 	{
-		public ExportAttribute(PropertyHint hint = PropertyHint.None, string hintString = "")
-		{
-			Hint = hint;
-			HintString = hintString;
-		}
-
-		public PropertyHint Hint { get; }
-		public string HintString { get; }
+		public ExportAttribute(PropertyHint hint = PropertyHint.None, string hintString = "") { }
 	}
 
 	[AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, AllowMultiple = true)]
 	public sealed class ExportGroupAttribute : Attribute
 	{
-		public ExportGroupAttribute(string name, string prefix = "")
-		{
-			Name = name;
-			Prefix = prefix;
-		}
-
-		public string Name { get; }
-		public string Prefix { get; }
+		public ExportGroupAttribute(string name, string prefix = "") { }
 	}
 
 	[AttributeUsage(AttributeTargets.Delegate)]

@@ -1,5 +1,5 @@
 // Stand-in for the Godot 4 C# API's audio: AudioStream, AudioStreamPlayer and AudioServer keep plain
-// state (playing flag, position, volumes, buses); nothing makes a sound.
+// state (playing flag, volumes, buses); nothing makes a sound.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,8 +22,6 @@ namespace Godot
 			remove => RemoveSignalHandler(SignalName.Finished, value);
 		}
 
-		private float _position;
-
 		public AudioStream Stream { get; set; }
 		public float VolumeDb { get; set; }
 		public bool Playing { get; private set; }
@@ -33,23 +31,11 @@ namespace Godot
 		{
 			if (Stream == null || !IsInsideTree())
 				return;
-			_position = fromPosition;
 			Playing = true;
 		}
 
-		public void Stop()
-		{
-			Playing = false;
-			_position = 0f;
-		}
-
-		public void Seek(float toPosition)
-		{
-			if (Playing)
-				_position = toPosition;
-		}
-
-		public float GetPlaybackPosition() => Playing ? _position : 0f;
+		// No playback position is kept: nothing reads it back.
+		public void Seek(float toPosition) { }
 	}
 
 	public static class AudioServer

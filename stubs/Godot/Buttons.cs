@@ -159,7 +159,6 @@ namespace Godot
 		private readonly PopupMenu _popup = new PopupMenu();
 
 		public int Selected { get; private set; } = -1;
-		public int ItemCount => _popup.ItemCount;
 
 		public PopupMenu GetPopup() => _popup;
 
@@ -186,10 +185,6 @@ namespace Godot
 		}
 
 		public int GetSelectedId() => Selected >= 0 ? _popup.GetItemId(Selected) : -1;
-
-		public int GetItemId(int idx) => _popup.GetItemId(idx);
-
-		public string GetItemText(int idx) => _popup.GetItemText(idx);
 	}
 
 	public partial class Popup : Window { }

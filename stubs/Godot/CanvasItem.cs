@@ -10,13 +10,7 @@ namespace Godot
 		public enum TextureFilterEnum
 		{
 			ParentNode,
-			Nearest,
-			Linear,
-			NearestWithMipmaps,
-			LinearWithMipmaps,
-			NearestWithMipmapsAnisotropic,
-			LinearWithMipmapsAnisotropic,
-			Max
+			Nearest
 		}
 
 		internal CanvasItem() { }

@@ -1,9 +1,8 @@
 // Stand-in for the Godot 4 C# API's Control family: Control (anchors and offsets giving position and
-// size against the parent's rectangle, global position, focus, theme constant overrides, the Resized
-// signal), the container types the game's scenes use (no automatic layout: that is a renderer's),
-// Label, TextureRect and CanvasLayer.
+// size against the parent's rectangle, global position, focus, the Resized signal), the container
+// types the game's scenes use (no automatic layout: that is a renderer's), Label, TextureRect and
+// CanvasLayer.
 using System;
-using System.Collections.Generic;
 
 namespace Godot
 {
@@ -22,26 +21,20 @@ namespace Godot
 
 		public enum MouseFilterEnum
 		{
-			Stop,
-			Pass,
-			Ignore
+			Stop = 0,
+			Ignore = 2
 		}
 
 		[Flags]
 		public enum SizeFlags
 		{
-			ShrinkBegin = 0,
 			Fill = 1,
-			Expand = 2,
-			ExpandFill = 3,
-			ShrinkCenter = 4,
-			ShrinkEnd = 8
+			ExpandFill = 3
 		}
 
 		private float _anchorLeft, _anchorTop, _anchorRight, _anchorBottom;
 		private float _offsetLeft, _offsetTop, _offsetRight, _offsetBottom;
 		private Vector2 _customMinimumSize;
-		private readonly Dictionary<string, int> _themeConstantOverrides = new();
 
 		public float AnchorLeft { get => _anchorLeft; set => SetLayout(ref _anchorLeft, value); }
 		public float AnchorTop { get => _anchorTop; set => SetLayout(ref _anchorTop, value); }
@@ -120,12 +113,8 @@ namespace Godot
 
 		public bool HasFocus() => IsInsideTree() && GetViewport().GuiGetFocusOwner() == this;
 
-		public void AddThemeConstantOverride(StringName name, int constant) =>
-			_themeConstantOverrides[name] = constant;
-
-		// Only overrides exist: no theme ships with the stand-in.
-		public int GetThemeConstant(StringName name, StringName themeType = null) =>
-			_themeConstantOverrides.TryGetValue(name, out int value) ? value : 0;
+		// Nothing reads theme constants back, so an override is not kept.
+		public void AddThemeConstantOverride(StringName name, int constant) { }
 
 		// Offsets are what is stored: the edges are turned back into offsets against the anchors.
 		private void PlaceEdges(Vector2 parent, Vector2 position, Vector2 size)
@@ -189,22 +178,12 @@ namespace Godot
 		public enum ExpandModeEnum
 		{
 			KeepSize,
-			IgnoreSize,
-			FitWidth,
-			FitWidthProportional,
-			FitHeight,
-			FitHeightProportional
+			IgnoreSize
 		}
 
 		public enum StretchModeEnum
 		{
-			Scale,
-			Tile,
-			Keep,
-			KeepCentered,
-			KeepAspect,
-			KeepAspectCentered,
-			KeepAspectCovered
+			Scale
 		}
 
 		public Texture2D Texture { get; set; }
@@ -213,12 +192,5 @@ namespace Godot
 	}
 
 	// A Node, not a CanvasItem: the items under it start a new canvas chain.
-	public partial class CanvasLayer : Node
-	{
-		public bool Visible { get; set; } = true;
-		public int Layer { get; set; } = 1;
-
-		public void Show() => Visible = true;
-		public void Hide() => Visible = false;
-	}
+	public partial class CanvasLayer : Node { }
 }

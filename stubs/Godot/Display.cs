@@ -11,11 +11,8 @@ namespace Godot
 	{
 		public enum WindowMode
 		{
-			Windowed,
-			Minimized,
-			Maximized,
-			Fullscreen,
-			ExclusiveFullscreen
+			Windowed = 0,
+			Fullscreen = 3
 		}
 
 		// One screen, filled by the window: both are 1280x720 until the window is resized.
@@ -80,22 +77,16 @@ namespace Godot
 
 	public partial class ShaderMaterial : Material
 	{
-		private readonly Dictionary<string, Variant> _parameters = new();
-
 		public Shader Shader { get; set; }
 
-		public void SetShaderParameter(StringName param, Variant value) => _parameters[param] = value;
-
-		public Variant GetShaderParameter(StringName param) =>
-			_parameters.TryGetValue(param, out Variant value) ? value : default;
+		// No shader runs and nothing reads a parameter back, so the value is not kept.
+		public void SetShaderParameter(StringName param, Variant value) { }
 	}
 
 	public enum HorizontalAlignment
 	{
 		Left,
-		Center,
-		Right,
-		Fill
+		Center
 	}
 
 	public partial class TextServer : RefCounted
@@ -105,29 +96,18 @@ namespace Godot
 		[Flags]
 		public enum JustificationFlag : long
 		{
-			None = 0,
 			Kashida = 1,
-			WordBound = 2,
-			TrimEdgeSpaces = 4,
-			AfterLastTab = 8,
-			ConstrainEllipsis = 16,
-			SkipLastLine = 32,
-			SkipLastLineWithVisibleChars = 64,
-			DoNotSkipSingleLine = 128
+			WordBound = 2
 		}
 
 		public enum Direction : long
 		{
-			Auto,
-			Ltr,
-			Rtl,
-			Inherited
+			Auto
 		}
 
 		public enum Orientation : long
 		{
-			Horizontal,
-			Vertical
+			Horizontal
 		}
 	}
 }

@@ -1,5 +1,5 @@
 // Stand-in for the Godot 4 C# API's object model: GodotObject (signal table, Connect/EmitSignal,
-// ToSignal, Call/CallDeferred, metadata, Free, IsInstanceValid), RefCounted, Callable, SignalAwaiter
+// ToSignal, CallDeferred, metadata, Free, IsInstanceValid), RefCounted, Callable, SignalAwaiter
 // and the Error enum. Like the engine, calls the engine makes into game code (lifecycle methods,
 // signal handlers, deferred calls, async continuations) log an exception and carry on.
 using System;
@@ -16,15 +16,12 @@ namespace Godot
 	public enum Error
 	{
 		Ok = 0,
-		Failed = 1,
 		FileNotFound = 7,
 		FileCantOpen = 12,
 		FileCantWrite = 13,
-		FileCantRead = 14,
 		CantOpen = 19,
 		CantCreate = 20,
 		InvalidParameter = 31,
-		MethodNotFound = 37,
 		ParseError = 43,
 	}
 
@@ -139,8 +136,6 @@ namespace Godot
 
 		// --- calls ---
 
-		public Variant Call(StringName method, params Variant[] args) => new Variant(CallMethod(method, args));
-
 		public Variant CallDeferred(StringName method, params Variant[] args)
 		{
 			SceneTree.Current.QueueDeferredCall(this, method, args);
@@ -177,7 +172,7 @@ namespace Godot
 
 	public partial class RefCounted : GodotObject { }
 
-	public readonly struct Callable : IEquatable<Callable>
+	public readonly struct Callable
 	{
 		public Callable(GodotObject target, StringName method)
 		{
@@ -191,8 +186,6 @@ namespace Godot
 		public Variant Call(params Variant[] args) => new Variant(Target.CallMethod(Method, args));
 
 		public bool Equals(Callable other) => ReferenceEquals(Target, other.Target) && Method == other.Method;
-		public override bool Equals(object obj) => obj is Callable other && Equals(other);
-		public override int GetHashCode() => HashCode.Combine(Target, Method);
 	}
 
 	// Completes on the next emission of the signal it was made for; the result is that emission's arguments.

@@ -9,7 +9,7 @@ namespace Godot
 {
 	public partial class Image : Resource
 	{
-		public enum Format { L8 = 0, La8 = 1, R8 = 2, Rg8 = 3, Rgb8 = 4, Rgba8 = 5 }
+		public enum Format { Rgba8 = 5 }
 
 		private int _width;
 		private int _height;
@@ -64,8 +64,6 @@ namespace Godot
 			_height = height;
 			_data = (byte[])data.Clone();
 		}
-
-		public byte[] GetData() => (byte[])_data.Clone();
 
 		public Color GetPixel(int x, int y)
 		{
@@ -153,7 +151,6 @@ namespace Godot
 	{
 		private readonly Image _image;
 
-		public CompressedTexture2D() { }
 		internal CompressedTexture2D(Image image) { _image = image; }
 
 		public override int GetWidth() => _image?.GetWidth() ?? 0;
@@ -177,11 +174,10 @@ namespace Godot
 	{
 		private readonly Viewport _viewport;
 
-		public ViewportTexture() { }
 		internal ViewportTexture(Viewport viewport) { _viewport = viewport; }
 
-		public override int GetWidth() => (int)(_viewport?.GetVisibleRect().Size.X ?? 0);
-		public override int GetHeight() => (int)(_viewport?.GetVisibleRect().Size.Y ?? 0);
-		public override Image GetImage() => _viewport == null ? null : Image.CreateEmpty(GetWidth(), GetHeight(), false, Image.Format.Rgba8);
+		public override int GetWidth() => (int)_viewport.GetVisibleRect().Size.X;
+		public override int GetHeight() => (int)_viewport.GetVisibleRect().Size.Y;
+		public override Image GetImage() => Image.CreateEmpty(GetWidth(), GetHeight(), false, Image.Format.Rgba8);
 	}
 }

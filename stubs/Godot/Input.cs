@@ -1,10 +1,8 @@
 // Stand-in for the Godot 4 C# API's Input singleton (actions pressed / just pressed / released and
-// strengths, axes and vectors, the pointer position, joypads and their vibration state), GD (print,
-// errors, random numbers, Load) and RandomNumberGenerator.
+// strengths, axes and vectors, the pointer position, joypad vibration state), GD (print, errors,
+// random numbers, Load) and RandomNumberGenerator.
 using System;
-using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using Godot.Collections;
 
 namespace Godot
 {
@@ -12,13 +10,12 @@ namespace Godot
 	{
 		private sealed class ActionState
 		{
-			public bool Pressed, JustPressed, JustReleased;
+			public bool Pressed, JustPressed;
 			public float Strength;
 		}
 
 		private static readonly System.Collections.Generic.Dictionary<string, ActionState> Actions = new();
-		private static readonly List<int> Joypads = new();
-		private static readonly System.Collections.Generic.Dictionary<int, (float Weak, float Strong, float Duration)> Vibrations = new();
+		private static readonly System.Collections.Generic.Dictionary<int, (float Weak, float Strong)> Vibrations = new();
 
 		internal static Vector2 MousePosition { get; private set; }
 
@@ -41,15 +38,12 @@ namespace Godot
 		public static void ActionRelease(StringName action)
 		{
 			var state = State(action);
-			if (state.Pressed)
-				state.JustReleased = true;
 			state.Pressed = false;
 			state.Strength = 0f;
 		}
 
 		public static bool IsActionPressed(StringName action, bool exactMatch = false) => State(action).Pressed;
 		public static bool IsActionJustPressed(StringName action, bool exactMatch = false) => State(action).JustPressed;
-		public static bool IsActionJustReleased(StringName action, bool exactMatch = false) => State(action).JustReleased;
 		public static float GetActionStrength(StringName action, bool exactMatch = false) => State(action).Strength;
 
 		public static float GetAxis(StringName negativeAction, StringName positiveAction) =>
@@ -71,37 +65,24 @@ namespace Godot
 
 		public static void WarpMouse(Vector2 position) => MousePosition = position;
 
-		public static Array<int> GetConnectedJoypads() => new Array<int>(Joypads);
-
-		// Stand-in only: a test plugs in a joypad.
-		public static void ConnectJoypad(int device)
-		{
-			if (!Joypads.Contains(device))
-				Joypads.Add(device);
-		}
-
 		public static void StartJoyVibration(int device, float weakMagnitude, float strongMagnitude, float duration = 0f) =>
-			Vibrations[device] = (weakMagnitude, strongMagnitude, duration);
+			Vibrations[device] = (weakMagnitude, strongMagnitude);
 
 		public static void StopJoyVibration(int device) => Vibrations.Remove(device);
 
 		public static Vector2 GetJoyVibrationStrength(int device) =>
 			Vibrations.TryGetValue(device, out var v) ? new Vector2(v.Weak, v.Strong) : Vector2.Zero;
 
-		public static float GetJoyVibrationDuration(int device) =>
-			Vibrations.TryGetValue(device, out var v) ? v.Duration : 0f;
-
 		// End of a frame: "just" flags last one frame.
 		internal static void EndFrame()
 		{
 			foreach (var state in Actions.Values)
-				state.JustPressed = state.JustReleased = false;
+				state.JustPressed = false;
 		}
 
 		internal static void Reset()
 		{
 			Actions.Clear();
-			Joypads.Clear();
 			Vibrations.Clear();
 			MousePosition = Vector2.Zero;
 		}
@@ -120,12 +101,6 @@ namespace Godot
 
 		public static void PushError(string message) => Console.Error.WriteLine("ERROR: " + message);
 		public static void PushWarning(string message) => Console.Error.WriteLine("WARNING: " + message);
-
-		public static void Seed(ulong seed)
-		{
-			lock (RandomLock)
-				_random = new Random(unchecked((int)(seed ^ (seed >> 32))));
-		}
 
 		public static float Randf()
 		{
@@ -153,7 +128,6 @@ namespace Godot
 		}
 
 		public static T Load<T>(string path) where T : class => ResourceLoader.Load<T>(path);
-		public static Resource Load(string path) => ResourceLoader.Load(path);
 	}
 
 	public partial class RandomNumberGenerator : RefCounted

@@ -34,7 +34,6 @@ namespace Godot
 		public static Vector2 operator -(Vector2 v) => new Vector2(-v.X, -v.Y);
 		public static Vector2 operator *(Vector2 a, Vector2 b) => new Vector2(a.X * b.X, a.Y * b.Y);
 		public static Vector2 operator *(Vector2 v, float s) => new Vector2(v.X * s, v.Y * s);
-		public static Vector2 operator *(float s, Vector2 v) => new Vector2(v.X * s, v.Y * s);
 		public static Vector2 operator /(Vector2 v, float s) => new Vector2(v.X / s, v.Y / s);
 		public static bool operator ==(Vector2 a, Vector2 b) => a.X == b.X && a.Y == b.Y;
 		public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
@@ -69,7 +68,7 @@ namespace Godot
 		public override readonly string ToString() => $"({X}, {Y})";
 	}
 
-	public struct Rect2 : IEquatable<Rect2>
+	public struct Rect2
 	{
 		public Vector2 Position { get; set; }
 		public Vector2 Size { get; set; }
@@ -85,16 +84,9 @@ namespace Godot
 			Position = new Vector2(x, y);
 			Size = new Vector2(width, height);
 		}
-
-		public static bool operator ==(Rect2 a, Rect2 b) => a.Position == b.Position && a.Size == b.Size;
-		public static bool operator !=(Rect2 a, Rect2 b) => !(a == b);
-		public readonly bool Equals(Rect2 other) => this == other;
-		public override readonly bool Equals(object obj) => obj is Rect2 r && this == r;
-		public override readonly int GetHashCode() => HashCode.Combine(Position, Size);
-		public override readonly string ToString() => $"[P: {Position}, S: {Size}]";
 	}
 
-	public struct Rect2I : IEquatable<Rect2I>
+	public struct Rect2I
 	{
 		public Vector2I Position { get; set; }
 		public Vector2I Size { get; set; }
@@ -114,12 +106,6 @@ namespace Godot
 		public readonly Vector2I GetCenter() => Position + Size / 2;
 
 		public static implicit operator Rect2(Rect2I r) => new Rect2(r.Position, r.Size);
-		public static bool operator ==(Rect2I a, Rect2I b) => a.Position == b.Position && a.Size == b.Size;
-		public static bool operator !=(Rect2I a, Rect2I b) => !(a == b);
-		public readonly bool Equals(Rect2I other) => this == other;
-		public override readonly bool Equals(object obj) => obj is Rect2I r && this == r;
-		public override readonly int GetHashCode() => HashCode.Combine(Position, Size);
-		public override readonly string ToString() => $"[P: {Position}, S: {Size}]";
 	}
 
 	public struct Color : IEquatable<Color>
@@ -143,13 +129,7 @@ namespace Godot
 		public readonly Color Lightened(float amount) =>
 			new Color(R + (1f - R) * amount, G + (1f - G) * amount, B + (1f - B) * amount, A);
 
-		public static bool operator ==(Color a, Color b) => a.R == b.R && a.G == b.G && a.B == b.B && a.A == b.A;
-		public static bool operator !=(Color a, Color b) => !(a == b);
-		public readonly bool Equals(Color other) => this == other;
-		public override readonly bool Equals(object obj) => obj is Color c && this == c;
-		public override readonly int GetHashCode() => HashCode.Combine(R, G, B, A);
-		public override readonly string ToString() =>
-			string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2}, {3})", R, G, B, A);
+		public readonly bool Equals(Color other) => R == other.R && G == other.G && B == other.B && A == other.A;
 	}
 
 	public static class Colors
@@ -161,7 +141,7 @@ namespace Godot
 	}
 
 	// Affine 2D transform: columns X and Y (basis) and Origin (translation).
-	public struct Transform2D : IEquatable<Transform2D>
+	public struct Transform2D
 	{
 		public Vector2 X;
 		public Vector2 Y;
@@ -189,16 +169,6 @@ namespace Godot
 		private readonly Vector2 BasisXform(Vector2 v) => X * v.X + Y * v.Y;
 
 		public static Vector2 operator *(Transform2D t, Vector2 v) => t.BasisXform(v) + t.Origin;
-
-		public static Transform2D operator *(Transform2D a, Transform2D b) =>
-			new Transform2D(a.BasisXform(b.X), a.BasisXform(b.Y), a * b.Origin);
-
-		public static bool operator ==(Transform2D a, Transform2D b) => a.X == b.X && a.Y == b.Y && a.Origin == b.Origin;
-		public static bool operator !=(Transform2D a, Transform2D b) => !(a == b);
-		public readonly bool Equals(Transform2D other) => this == other;
-		public override readonly bool Equals(object obj) => obj is Transform2D t && this == t;
-		public override readonly int GetHashCode() => HashCode.Combine(X, Y, Origin);
-		public override readonly string ToString() => $"[X: {X}, Y: {Y}, O: {Origin}]";
 	}
 
 	public static class Mathf

@@ -14,7 +14,7 @@ namespace Godot
 	{
 		public new class SignalName : GodotObject.SignalName { }
 
-		public enum InternalMode { Disabled = 0, Front = 1, Back = 2 }
+		public enum InternalMode { Disabled = 0 }
 
 		private static readonly ConcurrentDictionary<(Type, string), bool> Overrides = new();
 		private static int _nameCounter;
@@ -26,7 +26,6 @@ namespace Godot
 		private bool _readyNotified;
 		private bool _readyFirst = true;
 		private bool? _process;
-		private bool? _physicsProcess;
 
 		public StringName Name
 		{
@@ -169,7 +168,6 @@ namespace Godot
 		public Tween CreateTween() => (_tree ?? SceneTree.Current).CreateTween(this);
 
 		public void SetProcess(bool enable) => _process = enable;
-		public void SetPhysicsProcess(bool enable) => _physicsProcess = enable;
 		public double GetPhysicsProcessDeltaTime() => (_tree ?? SceneTree.Current)?.LastDelta ?? 0;
 
 		public void PrintTreePretty() => GD.Print(PrettyLines("", true).TrimEnd('\n'));
@@ -186,7 +184,7 @@ namespace Godot
 
 		// Processing is on when the script overrides the callback, unless switched.
 		internal bool ProcessOn => _process ?? Overridden("_Process");
-		internal bool PhysicsProcessOn => _physicsProcess ?? Overridden("_PhysicsProcess");
+		internal bool PhysicsProcessOn => Overridden("_PhysicsProcess");
 
 		private bool Overridden(string method) => Overrides.GetOrAdd((GetType(), method), key =>
 			key.Item1.GetMethod(key.Item2, BindingFlags.Instance | BindingFlags.Public, new[] { typeof(double) }).DeclaringType != typeof(Node));

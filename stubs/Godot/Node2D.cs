@@ -28,8 +28,6 @@ namespace Godot
 
 		public void MakeCurrent() => GetViewport()?.SetCurrentCamera(this);
 
-		public bool IsCurrent() => IsInsideTree() && GetViewport().GetCamera2D() == this;
-
 		// As in Godot, a camera entering a viewport that has no current camera becomes current.
 		public override void _EnterTree()
 		{

@@ -36,7 +36,7 @@ namespace Godot
 
 	public static class ResourceLoader
 	{
-		public enum CacheMode { Ignore = 0, Reuse = 1, Replace = 2, IgnoreDeep = 3, ReplaceDeep = 4 }
+		public enum CacheMode { Ignore = 0, Reuse = 1, IgnoreDeep = 3 }
 
 		// Keyed by the file's full path, so a test's own user:// folder gets its own entries.
 		private static readonly Dictionary<string, Resource> Cache = new();
@@ -91,7 +91,7 @@ namespace Godot
 	public static class ResourceSaver
 	{
 		[Flags]
-		public enum SaverFlags { None = 0, RelativePaths = 1, BundleResources = 2, ChangePath = 4 }
+		public enum SaverFlags { None = 0, ChangePath = 4 }
 
 		public static Error Save(Resource resource, string path = "", SaverFlags flags = SaverFlags.None)
 		{
@@ -114,7 +114,7 @@ namespace Godot
 
 	public partial class PackedScene : Resource
 	{
-		public enum GenEditState { Disabled = 0, Instance = 1, Main = 2, MainInherited = 3 }
+		public enum GenEditState { Disabled = 0 }
 
 		private static readonly Dictionary<string, Func<Node>> Builders = new();
 
@@ -150,7 +150,7 @@ namespace Godot
 	public partial class FileAccess : RefCounted
 	{
 		[Flags]
-		public enum ModeFlags { Read = 1, Write = 2, ReadWrite = 3, WriteRead = 7 }
+		public enum ModeFlags { Read = 1 }
 
 		private readonly byte[] _content;
 

@@ -22,12 +22,6 @@ namespace Godot
 			public static readonly StringName ChangeSceneToFile = "ChangeSceneToFile";
 		}
 
-		public event Action ProcessFrame
-		{
-			add => AddSignalHandler(SignalName.ProcessFrame, value);
-			remove => RemoveSignalHandler(SignalName.ProcessFrame, value);
-		}
-
 		// Stand-in only: the last tree created.
 		public static SceneTree Current { get; private set; }
 
@@ -228,8 +222,6 @@ namespace Godot
 			_running = false;
 		}
 
-		public bool IsStopped() => !_running;
-
 		internal override void NotifyReady()
 		{
 			if (Autostart)
@@ -261,12 +253,6 @@ namespace Godot
 		public new class SignalName : RefCounted.SignalName
 		{
 			public static readonly StringName Finished = "finished";
-		}
-
-		public event Action Finished
-		{
-			add => AddSignalHandler(SignalName.Finished, value);
-			remove => RemoveSignalHandler(SignalName.Finished, value);
 		}
 
 		private readonly Node _boundNode;

@@ -22,8 +22,6 @@ namespace Godot
 				_cells[coords] = (sourceId, atlas);
 		}
 
-		public void EraseCell(Vector2I coords) => _cells.Remove(coords);
-
 		public int GetCellSourceId(Vector2I coords) =>
 			_cells.TryGetValue(coords, out var cell) ? cell.SourceId : -1;
 

@@ -16,57 +16,30 @@ namespace Godot
 
 		public object Obj => _obj;
 
-		public static Variant From<T>(T from) => new Variant(from);
 		public T As<T>() => (T)VariantConvert.To(_obj, typeof(T));
 
 		public bool AsBool() => As<bool>();
-		public int AsInt32() => As<int>();
-		public long AsInt64() => As<long>();
-		public float AsSingle() => As<float>();
-		public double AsDouble() => As<double>();
 		public string AsString() => _obj == null ? "<null>" : As<string>();
-		public GodotObject AsGodotObject() => As<GodotObject>();
-
-		public override string ToString() => AsString();
 
 		public static implicit operator Variant(bool from) => new Variant(from);
 		public static implicit operator Variant(byte from) => new Variant(from);
-		public static implicit operator Variant(sbyte from) => new Variant(from);
-		public static implicit operator Variant(short from) => new Variant(from);
-		public static implicit operator Variant(ushort from) => new Variant(from);
 		public static implicit operator Variant(int from) => new Variant(from);
-		public static implicit operator Variant(uint from) => new Variant(from);
 		public static implicit operator Variant(long from) => new Variant(from);
-		public static implicit operator Variant(ulong from) => new Variant(from);
 		public static implicit operator Variant(float from) => new Variant(from);
 		public static implicit operator Variant(double from) => new Variant(from);
 		public static implicit operator Variant(string from) => new Variant(from);
-		public static implicit operator Variant(StringName from) => new Variant(from);
-		public static implicit operator Variant(NodePath from) => new Variant(from);
 		public static implicit operator Variant(GodotObject from) => new Variant(from);
 		public static implicit operator Variant(Color from) => new Variant(from);
-		public static implicit operator Variant(Vector2 from) => new Variant(from);
-		public static implicit operator Variant(Vector2I from) => new Variant(from);
-		public static implicit operator Variant(Rect2 from) => new Variant(from);
-		public static implicit operator Variant(Rect2I from) => new Variant(from);
 
 		public static explicit operator bool(Variant from) => from.As<bool>();
-		public static explicit operator int(Variant from) => from.As<int>();
-		public static explicit operator long(Variant from) => from.As<long>();
 		public static explicit operator float(Variant from) => from.As<float>();
-		public static explicit operator double(Variant from) => from.As<double>();
-		public static explicit operator string(Variant from) => from.As<string>();
-		public static explicit operator GodotObject(Variant from) => from.As<GodotObject>();
 	}
 
 	public sealed class StringName : IEquatable<StringName>
 	{
 		private readonly string _name;
 
-		public StringName() : this("") { }
 		public StringName(string name) { _name = name ?? ""; }
-
-		public bool IsEmpty => _name.Length == 0;
 
 		public static implicit operator StringName(string from) => from == null ? null : new StringName(from);
 		public static implicit operator string(StringName from) => from?._name;
@@ -81,11 +54,10 @@ namespace Godot
 		public override string ToString() => _name;
 	}
 
-	public sealed class NodePath : IEquatable<NodePath>
+	public sealed class NodePath
 	{
 		private readonly string _path;
 
-		public NodePath() : this("") { }
 		public NodePath(string path) { _path = path ?? ""; }
 
 		public bool IsEmpty => _path.Length == 0;
@@ -94,13 +66,6 @@ namespace Godot
 		public static implicit operator NodePath(string from) => from == null ? null : new NodePath(from);
 		public static implicit operator string(NodePath from) => from?._path;
 
-		public static bool operator ==(NodePath left, NodePath right) =>
-			ReferenceEquals(left, right) || (left is not null && left.Equals(right));
-		public static bool operator !=(NodePath left, NodePath right) => !(left == right);
-
-		public bool Equals(NodePath other) => other is not null && other._path == _path;
-		public override bool Equals(object obj) => obj is NodePath other && Equals(other);
-		public override int GetHashCode() => _path.GetHashCode();
 		public override string ToString() => _path;
 	}
 

@@ -10,7 +10,8 @@ public static class PixelPlacer
     /// <summary>
     /// Places the pixel (with any chain still linked below it) into cell (x, y): as the cell's
     /// head when the cell is empty, else into the cell's chain by the action the material tables
-    /// give. Returns false, leaving the pixel unplaced, when no action is possible there.
+    /// give, and schedules it for the next frame. Returns false, leaving the pixel unplaced, when
+    /// no action is possible there.
     /// </summary>
     public static bool TryPlace(MagicPixel pixel, SlidingBuffer buffer, int x, int y)
     {
@@ -24,6 +25,10 @@ public static class PixelPlacer
         ActionResult result = action.Execute();
         if (result == ActionResult.Stop)
             return false;
+
+        // Scheduled for the next frame, as BlendAction and MutateAction schedule the pixels they
+        // make: a flame, smoke, new fire or rain drop placed here would otherwise stay dormant.
+        Scheduler.Instance.ScheduleExecution(pixel, x, y, 1);
 
         if (rest != null && result == ActionResult.Continue)
         {

@@ -148,4 +148,28 @@ public sealed class SimulationTests : IDisposable
 		// 100 for the coating of a solid not yet burnt, then 32 for the burning.
 		Assert.Equal(132, sand.Data.WetnessCounter);
 	}
+
+	[Fact]
+	public void FireOnWoodSpreadsThroughItAndBurnsItLeavingSmokeAndAsh()
+	{
+		// A 12x12 block of wood inside one 16x16 chunk, with nothing else awake near it, set alight
+		// along its top row as a brush stroke would.
+		for (int x = 210; x < 222; x++)
+			for (int y = 162; y < 174; y++)
+				Paint(MaterialType.WOOD, x, y);
+		for (int x = 210; x < 222; x++)
+			Paint(MaterialType.FIRE, x, 162);
+
+		// Pixels of a material in columns 200-231 from row top down.
+		int Count(MaterialType material, int top) => Enumerable.Range(200, 32)
+			.Sum(x => Enumerable.Range(top, Globals.SimulationHeight - top).Sum(y => Chain(x, y).Count(m => m == material)));
+
+		Player.Frames(60);
+		Assert.True(Count(MaterialType.FIRE, 163) > 0);
+		Assert.True(Count(MaterialType.SMOKE, 100) > 0);
+
+		Player.Frames(540);
+		Assert.True(Count(MaterialType.WOOD, 100) < 14);
+		Assert.True(Count(MaterialType.ASH, 100) > 0);
+	}
 }

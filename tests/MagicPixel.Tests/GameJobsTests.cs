@@ -14,37 +14,10 @@ using Xunit;
 namespace MagicPixel.Tests;
 
 [Collection("Game")]
-public sealed class GameJobsTests : IDisposable
+public sealed class GameJobsTests : GameTest
 {
 	private const string Bar = "UI/SafeAreaPadding/ButtonContainer/";
 	private const string ElementGrid = "UI/ElementSelector/VBoxContainer/VBox/ScrollContainer/MarginContainer/ElementGrid";
-
-	private readonly string _userDir = Directory.CreateTempSubdirectory("magicpixel-jobs-").FullName;
-
-	public GameJobsTests() => Start();
-
-	public void Dispose()
-	{
-		if (Player.Tree != null)
-			Player.Quit();
-		Directory.Delete(_userDir, true);
-	}
-
-	private void Start()
-	{
-		Player.Boot(_userDir);
-		Player.Frames(1);
-	}
-
-	private static Node Main => Player.Tree.CurrentScene;
-	private static Brush Brush => Main.GetNode<Brush>("Brush");
-	private static Simulation Sim => SimulationManager.Instance.Simulation;
-
-	private static void Do(params string[] lines)
-	{
-		foreach (string line in lines)
-			Player.Execute(line);
-	}
 
 	/// <summary>The pointer over the centre of simulation cell (x, y), through the camera.</summary>
 	private static string PointerAt(int x, int y)

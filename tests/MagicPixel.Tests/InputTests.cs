@@ -10,33 +10,8 @@ using Xunit;
 namespace MagicPixel.Tests;
 
 [Collection("Game")]
-public sealed class InputTests : IDisposable
+public sealed class InputTests : GameTest
 {
-	private readonly string _userDir = Directory.CreateTempSubdirectory("magicpixel-input-").FullName;
-
-	public InputTests()
-	{
-		Player.Boot(_userDir);
-		Player.Frames(1);
-	}
-
-	public void Dispose()
-	{
-		if (Player.Tree != null)
-			Player.Quit();
-		Directory.Delete(_userDir, true);
-	}
-
-	private static Node Main => Player.Tree.CurrentScene;
-	private static Brush Brush => Main.GetNode<Brush>("Brush");
-	private static Simulation Sim => SimulationManager.Instance.Simulation;
-
-	private static void Do(params string[] lines)
-	{
-		foreach (string line in lines)
-			Player.Execute(line);
-	}
-
 	[Fact]
 	public void PressingJumpRaisesOnJumpOnce()
 	{

@@ -11,34 +11,11 @@ using Xunit;
 namespace MagicPixel.Tests;
 
 [Collection("Game")]
-public sealed class LevelSelectorTests : IDisposable
+public sealed class LevelSelectorTests : GameTest
 {
 	private const string Levels = "UI/LevelSelector";
 
-	private readonly string _userDir = Directory.CreateTempSubdirectory("magicpixel-levels-").FullName;
-
-	public LevelSelectorTests()
-	{
-		Player.Boot(_userDir);
-		Player.Frames(1);
-	}
-
-	public void Dispose()
-	{
-		if (Player.Tree != null)
-			Player.Quit();
-		Directory.Delete(_userDir, true);
-	}
-
-	private static Node Main => Player.Tree.CurrentScene;
-	private static Simulation Sim => SimulationManager.Instance.Simulation;
 	private static bool Shown(string panel) => Main.GetNode<Control>("UI/" + panel).Visible;
-
-	private static void Do(params string[] lines)
-	{
-		foreach (string line in lines)
-			Player.Execute(line);
-	}
 
 	private static int Count(MaterialType material) =>
 		Enumerable.Range(0, Globals.SimulationWidth).Sum(x =>

@@ -14,23 +14,8 @@ using Pixel = MagicPixelEngine.MagicPixel;
 namespace MagicPixel.Tests;
 
 [Collection("Game")]
-public sealed class SimulationTests : IDisposable
+public sealed class SimulationTests : GameTest
 {
-	private readonly string _userDir = Directory.CreateTempSubdirectory("magicpixel-sim-").FullName;
-
-	public SimulationTests()
-	{
-		Player.Boot(_userDir);
-		Player.Frames(1);
-	}
-
-	public void Dispose()
-	{
-		if (Player.Tree != null)
-			Player.Quit();
-		Directory.Delete(_userDir, true);
-	}
-
 	private static SlidingBuffer Buffer => SimulationManager.Instance.Simulation.Buffer;
 
 	/// <summary>Makes and places a pixel at (x, y) and schedules it, as Brush paints.</summary>

@@ -6,7 +6,6 @@ using System.IO;
 using Godot;
 using MagicPixel.Host;
 using MagicPixelEngine;
-using Xunit;
 
 namespace MagicPixel.Tests;
 

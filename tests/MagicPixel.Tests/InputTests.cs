@@ -1,7 +1,6 @@
 // InputManager and Haptics as the game uses them: the game started as the host starts it, driven
 // by input actions and the pointer.
 using System;
-using System.IO;
 using Godot;
 using MagicPixel.Host;
 using MagicPixelEngine;

@@ -1,9 +1,7 @@
 // The simulation classes (PixelPlacer, PixelMover and the actions they pick, the behaviours) in the
 // game started as the host starts it: pixels are made by MagicPixelFactory from the material
 // database and placed and scheduled as the brush does, and frames step the real Simulation.
-using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Godot;
 using MagicPixel.Host;

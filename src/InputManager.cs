@@ -54,6 +54,9 @@ public partial class InputManager : Node
 
     public override void _Process(double delta)
     {
+        // The aim comes first, so the events' handlers read this frame's AimPosition.
+        UpdateAim(delta);
+
         Fire(InputActions.Jump, OnJump);
         Fire(InputActions.Dash, OnDash);
         Fire(InputActions.UseCard1, OnUseCard1);
@@ -67,8 +70,6 @@ public partial class InputManager : Node
         Fire(InputActions.DebugToggleFragBounds, OnDebugToggleFragBounds);
         Fire(InputActions.DebugToggleChunkBounds, OnDebugToggleChunkBounds);
         Fire(InputActions.DebugToggleDirtyRects, OnDebugToggleDirtyRects);
-
-        UpdateAim(delta);
     }
 
     /// <summary>

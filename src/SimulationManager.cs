@@ -456,7 +456,7 @@ public partial class SimulationManager : Node
         // Offset calculado para o nível de 512 (96 de padding em cada lado)
         Vector2I spawnOffset = ComputeSpawnOffsetForAuthored512();
 
-        // manualOffset at width 320 is (0 - 96, 0) = (-96, 0), so authored column 96 lands on sim
+        // spawnOffset at width 320 is (0 - 96, 0) = (-96, 0), so authored column 96 lands on sim
         // column 0. At 512 it is (96 - 96, 0) = (0, 0).
         LevelSpawner.SpawnFromTextures(
             levelInstance,

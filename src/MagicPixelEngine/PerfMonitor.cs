@@ -37,7 +37,7 @@ public sealed class PerfMonitor
         public void Dispose()
         {
             long elapsed = Stopwatch.GetTimestamp() - _start;
-            _monitor._totals.AddOrUpdate(_name, (1, elapsed), (_, t) => (t.Count + 1, t.Ticks + elapsed));
+            _monitor._totals.AddOrUpdate(_name, static (_, e) => (1, e), static (_, t, e) => (t.Count + 1, t.Ticks + e), elapsed);
         }
     }
 }

@@ -2,6 +2,7 @@
 // state (playing flag, volumes, buses); nothing makes a sound.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 
@@ -53,7 +54,7 @@ namespace Godot
 				return buses;
 			foreach (Match bus in Regex.Matches(File.ReadAllText(path), @"^bus/(\d+)/name = &""([^""]*)""", RegexOptions.Multiline))
 			{
-				int index = int.Parse(bus.Groups[1].Value);
+				int index = int.Parse(bus.Groups[1].Value, CultureInfo.InvariantCulture);
 				while (buses.Count <= index)
 					buses.Add(("", 0f));
 				buses[index] = (bus.Groups[2].Value, 0f);

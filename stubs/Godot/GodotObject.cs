@@ -183,7 +183,7 @@ namespace Godot
 		public GodotObject Target { get; }
 		public StringName Method { get; }
 
-		public Variant Call(params Variant[] args) => new Variant(Target.CallMethod(Method, args));
+		internal Variant Call(params Variant[] args) => new Variant(Target.CallMethod(Method, args));
 
 		public bool Equals(Callable other) => ReferenceEquals(Target, other.Target) && Method == other.Method;
 	}

@@ -22,13 +22,13 @@ namespace Godot
 			return image;
 		}
 
-		public static Image LoadFromFile(string path)
+		internal static Image LoadFromFile(string path)
 		{
 			var image = new Image();
 			return image.Load(path) == Error.Ok ? image : null;
 		}
 
-		public Error Load(string path)
+		internal Error Load(string path)
 		{
 			string file = ProjectSettings.GlobalizePath(path);
 			if (!File.Exists(file))
@@ -93,7 +93,7 @@ namespace Godot
 				_data[i] = pixel[i % 4];
 		}
 
-		public Image GetRegion(Rect2I region)
+		internal Image GetRegion(Rect2I region)
 		{
 			var image = CreateEmpty(region.Size.X, region.Size.Y, false, Format.Rgba8);
 			for (int y = 0; y < region.Size.Y; y++)
@@ -139,7 +139,7 @@ namespace Godot
 			return texture;
 		}
 
-		public void SetImage(Image image) => _image = image.Copy();
+		internal void SetImage(Image image) => _image = image.Copy();
 		public void Update(Image image) => _image = image.Copy();
 
 		public override int GetWidth() => _image?.GetWidth() ?? 0;

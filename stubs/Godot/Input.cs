@@ -44,7 +44,7 @@ namespace Godot
 
 		public static bool IsActionPressed(StringName action, bool exactMatch = false) => State(action).Pressed;
 		public static bool IsActionJustPressed(StringName action, bool exactMatch = false) => State(action).JustPressed;
-		public static float GetActionStrength(StringName action, bool exactMatch = false) => State(action).Strength;
+		internal static float GetActionStrength(StringName action, bool exactMatch = false) => State(action).Strength;
 
 		public static float GetAxis(StringName negativeAction, StringName positiveAction) =>
 			GetActionStrength(positiveAction) - GetActionStrength(negativeAction);
@@ -135,7 +135,7 @@ namespace Godot
 		private Random _random = new();
 		private ulong _seed;
 
-		public ulong Seed
+		internal ulong Seed
 		{
 			get => _seed;
 			set

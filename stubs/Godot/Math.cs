@@ -65,7 +65,7 @@ namespace Godot
 		public readonly bool Equals(Vector2I other) => this == other;
 		public override readonly bool Equals(object obj) => obj is Vector2I v && this == v;
 		public override readonly int GetHashCode() => HashCode.Combine(X, Y);
-		public override readonly string ToString() => $"({X}, {Y})";
+		public override readonly string ToString() => FormattableString.Invariant($"({X}, {Y})");
 	}
 
 	public struct Rect2

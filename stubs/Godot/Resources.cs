@@ -22,9 +22,9 @@ namespace Godot
 
 		public static string GlobalizePath(string path)
 		{
-			if (path.StartsWith("res://"))
+			if (path.StartsWith("res://", StringComparison.Ordinal))
 				return Path.Combine(ResourceRoot, path.Substring("res://".Length));
-			if (path.StartsWith("user://"))
+			if (path.StartsWith("user://", StringComparison.Ordinal))
 			{
 				// The engine keeps user:// in existence.
 				Directory.CreateDirectory(UserDataDir);

@@ -43,7 +43,7 @@ namespace Godot
 		}
 
 		public Window Root { get; }
-		public Node CurrentScene { get; set; }
+		public Node CurrentScene { get; internal set; }
 		public bool QuitRequested { get; private set; }
 		public int ExitCode { get; private set; }
 
@@ -68,7 +68,7 @@ namespace Godot
 
 		// As in Godot 4.4: the old scene leaves the tree now and CurrentScene is null until the end
 		// of the frame, when the old scene is freed and the new one added.
-		public Error ChangeSceneToPacked(PackedScene packedScene)
+		internal Error ChangeSceneToPacked(PackedScene packedScene)
 		{
 			var scene = packedScene.Instantiate();
 			if (scene == null)
@@ -201,9 +201,9 @@ namespace Godot
 		public double WaitTime { get; set; } = 1.0;
 		public bool OneShot { get; set; }
 		public bool Autostart { get; set; }
-		public double TimeLeft { get; private set; }
+		internal double TimeLeft { get; private set; }
 
-		public void Start(double timeSec = -1)
+		internal void Start(double timeSec = -1)
 		{
 			if (!IsInsideTree())
 			{
@@ -216,7 +216,7 @@ namespace Godot
 			_running = true;
 		}
 
-		public void Stop()
+		internal void Stop()
 		{
 			TimeLeft = 0;
 			_running = false;

@@ -469,9 +469,9 @@ namespace Godot
 				case sbyte or byte or short or ushort or int or uint or long or ulong: return Convert.ToString(value, Inv);
 				case Color c: return $"Color({Real(c.R)}, {Real(c.G)}, {Real(c.B)}, {Real(c.A)})";
 				case Vector2 v: return $"Vector2({Real(v.X)}, {Real(v.Y)})";
-				case Vector2I v: return $"Vector2i({v.X}, {v.Y})";
+				case Vector2I v: return FormattableString.Invariant($"Vector2i({v.X}, {v.Y})");
 				case Rect2 r: return $"Rect2({Real(r.Position.X)}, {Real(r.Position.Y)}, {Real(r.Size.X)}, {Real(r.Size.Y)})";
-				case Rect2I r: return $"Rect2i({r.Position.X}, {r.Position.Y}, {r.Size.X}, {r.Size.Y})";
+				case Rect2I r: return FormattableString.Invariant($"Rect2i({r.Position.X}, {r.Position.Y}, {r.Size.X}, {r.Size.Y})");
 				case Resource r: return reference(r);
 				case IEnumerable<KeyValuePair<object, object>> pairs:
 					return "{" + string.Join(", ", pairs.Select(p => WriteValue(p.Key, reference) + ": " + WriteValue(p.Value, reference))) + "}";

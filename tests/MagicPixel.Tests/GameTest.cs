@@ -6,6 +6,7 @@ using System.IO;
 using Godot;
 using MagicPixel.Host;
 using MagicPixelEngine;
+using Xunit;
 
 namespace MagicPixel.Tests;
 
@@ -13,13 +14,24 @@ public abstract class GameTest : IDisposable
 {
 	protected readonly string _userDir = Directory.CreateTempSubdirectory("magicpixel-").FullName;
 
-	protected GameTest() => Start();
+	// What the game writes to stderr: the stand-in reports there the exceptions that a script's
+	// callbacks throw, as Godot does, so a test fails on any of them.
+	private readonly StringWriter _errors = new();
+	private readonly TextWriter _stderr = Console.Error;
+
+	protected GameTest()
+	{
+		Console.SetError(_errors);
+		Start();
+	}
 
 	public void Dispose()
 	{
 		if (Player.Tree != null)
 			Player.Quit();
+		Console.SetError(_stderr);
 		Directory.Delete(_userDir, true);
+		Assert.DoesNotContain("Unhandled exception", _errors.ToString());
 	}
 
 	/// <summary>Starts the game again, as a new run of the player on the same user:// folder.</summary>

@@ -28,8 +28,8 @@ public sealed class InputTests : GameTest
 	public void PointerOverACellAimsAtThatCellAfterAZoom()
 	{
 		var camera = Main.GetNode<Camera2D>("CameraManager/Camera2D");
-		Do("press zoom_in", "frames 1", "release zoom_in");
-		Assert.Equal(Vector2.One, camera.Zoom);
+		Do("press zoom_out", "frames 1", "release zoom_out");
+		Assert.Equal(new Vector2(4, 4), camera.Zoom);
 
 		// The centre of cell (100, 50), placed on screen from the camera's centre and zoom.
 		var cell = new Vector2(100.5f, 50.5f);

@@ -1,6 +1,6 @@
 // The simulation classes (PixelPlacer, PixelMover and the actions they pick, the behaviours) in the
 // game started as the host starts it: pixels are made by MagicPixelFactory from the material
-// database and placed and scheduled as the brush does, and frames step the real Simulation.
+// database and placed by PixelPlacer, and frames step the real Simulation.
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
@@ -16,12 +16,11 @@ public sealed class SimulationTests : GameTest
 {
 	private static SlidingBuffer Buffer => SimulationManager.Instance.Simulation.Buffer;
 
-	/// <summary>Makes and places a pixel at (x, y) and schedules it, as Brush paints.</summary>
+	/// <summary>Makes and places a pixel at (x, y).</summary>
 	private static Pixel Paint(MaterialType material, int x, int y)
 	{
 		var pixel = MagicPixelFactory.Make(material);
 		Assert.True(PixelPlacer.TryPlace(pixel, Buffer, x, y));
-		Scheduler.Instance.ScheduleExecution(pixel, x, y, 1);
 		return pixel;
 	}
 

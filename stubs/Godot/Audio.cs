@@ -1,14 +1,44 @@
-// Stand-in for the Godot 4 C# API's audio: AudioStream, AudioStreamPlayer and AudioServer keep plain
-// state (playing flag, volumes, buses); nothing makes a sound.
+// Stand-in for the Godot 4 C# API's audio: AudioStream (its length, read from a WAV's header),
+// AudioStreamPlayer (plays a stream to its end, then stops and emits finished) and AudioServer keep
+// plain state (position, volumes, buses); nothing makes a sound.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace Godot
 {
-	public partial class AudioStream : Resource { }
+	public partial class AudioStream : Resource
+	{
+		// Stand-in only: the length in seconds; 0 when it can't be read (ogg, mp3), and then the
+		// stream plays on.
+		internal double Length { get; private init; }
+
+		// A WAV's length is its data chunk's bytes over the bytes per second of its fmt chunk.
+		internal static AudioStream FromWav(string file)
+		{
+			using var reader = new BinaryReader(File.OpenRead(file));
+			reader.ReadBytes(12); // "RIFF", size, "WAVE"
+			uint bytesPerSecond = 0;
+			while (reader.BaseStream.Position + 8 <= reader.BaseStream.Length)
+			{
+				string id = Encoding.ASCII.GetString(reader.ReadBytes(4));
+				uint size = reader.ReadUInt32();
+				if (id == "data")
+					return new AudioStream { Length = bytesPerSecond == 0 ? 0 : (double)size / bytesPerSecond };
+				long next = reader.BaseStream.Position + size + (size & 1);
+				if (id == "fmt ")
+				{
+					reader.ReadBytes(8); // format, channels, sample rate
+					bytesPerSecond = reader.ReadUInt32();
+				}
+				reader.BaseStream.Position = next;
+			}
+			return new AudioStream();
+		}
+	}
 
 	public partial class AudioStreamPlayer : Node
 	{
@@ -27,16 +57,30 @@ namespace Godot
 		public float VolumeDb { get; set; }
 		public bool Playing { get; private set; }
 
+		private double _position;
+
 		// As in Godot, a player needs a stream and a place in the tree to play.
 		public void Play(float fromPosition = 0f)
 		{
 			if (Stream == null || !IsInsideTree())
 				return;
+			_position = fromPosition;
 			Playing = true;
 		}
 
-		// No playback position is kept: nothing reads it back.
-		public void Seek(float toPosition) { }
+		public void Seek(float toPosition) => _position = toPosition;
+
+		// Stand-in only: a frame's time of playback; at the stream's end it stops and emits finished.
+		internal void Advance(double delta)
+		{
+			if (!Playing || Stream.Length <= 0)
+				return;
+			_position += delta;
+			if (_position < Stream.Length)
+				return;
+			Playing = false;
+			EmitSignal(SignalName.Finished);
+		}
 	}
 
 	public static class AudioServer

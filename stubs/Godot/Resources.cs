@@ -72,7 +72,8 @@ namespace Godot
 				Resource resource = extension switch
 				{
 					".png" => new CompressedTexture2D(Image.LoadFromFile(path)),
-					".wav" or ".ogg" or ".mp3" => new AudioStream(),
+					".wav" => AudioStream.FromWav(file),
+					".ogg" or ".mp3" => new AudioStream(),
 					".gdshader" or ".shader" => new Shader(),
 					".tres" => TextResource.Read(path, File.ReadAllText(file)),
 					_ => null

@@ -91,6 +91,8 @@ namespace Godot
 			foreach (var node in NodesInTree())
 				if (node is Timer timer && Alive(timer))
 					timer.Tick(delta);
+				else if (node is AudioStreamPlayer player && Alive(player))
+					player.Advance(delta);
 			foreach (var node in NodesInTree())
 				if (Alive(node) && node.PhysicsProcessOn)
 					EngineCall.Run(() => node._PhysicsProcess(delta));

@@ -75,6 +75,9 @@ public static class Player
 			case "release":
 				Input.ActionRelease(words[1]);
 				break;
+			case "window":
+				DisplayServer.WindowSetSize(new Vector2I(int.Parse(words[1], CultureInfo.InvariantCulture), int.Parse(words[2], CultureInfo.InvariantCulture)));
+				break;
 			case "click":
 				FindNode<BaseButton>(words[1]).Click();
 				break;

@@ -178,10 +178,9 @@ public sealed class GameJobsTests : GameTest
 	public void CameraZoomsAtThePointerPansWithinTheSimulationAndRecentres()
 	{
 		// A window as small as the simulation at zoom 2, so that zooming in leaves room to pan.
-		DisplayServer.WindowSetSize(new Vector2I(640, 360));
+		Do("window 640 360", "frames 1");
 		try
 		{
-			Start();
 			var camera = Main.GetNode<Camera2D>("CameraManager/Camera2D");
 			Vector2 WorldUnderPointer() => Player.Tree.Root.CanvasTransform.AffineInverse() * new Vector2(100, 50);
 
@@ -205,7 +204,7 @@ public sealed class GameJobsTests : GameTest
 		}
 		finally
 		{
-			DisplayServer.WindowSetSize(new Vector2I(1280, 720));
+			Do("window 1280 720");
 		}
 	}
 
@@ -224,7 +223,7 @@ public sealed class GameJobsTests : GameTest
 	}
 
 	[Fact]
-	public void CloudsDriftAndRainWhenTheSunnyTrackEnds()
+	public void CloudsDriftRainWhenTheDayTrackEndsAndClearWhenTheRainTrackEnds()
 	{
 		var weather = Main.GetNode<CloudManager>("SimulationManager/CloudManager");
 		var sunny = weather.GetNode<AudioStreamPlayer>("SunnyPlayer");
@@ -238,12 +237,20 @@ public sealed class GameJobsTests : GameTest
 		Do("frames 3");
 		Assert.True(cloud.IsDestroyed || cloud.GetCameraFocusPosition().X > x);
 
-		sunny.EmitSignal(AudioStreamPlayer.SignalName.Finished);
+		// The day track lasts 30 s, the rain track 15 s; a crossfade takes 2 s.
+		Do("frames 1790");
+		Assert.True(sunny.Playing);
+		Assert.False(rain.Playing);
 		Do("frames 250");
+		Assert.False(sunny.Playing);
 		Assert.True(rain.Playing);
 		Assert.Equal(0f, rain.VolumeDb);
-		Assert.Equal(-80f, sunny.VolumeDb);
 		Assert.True(Cells(MaterialType.WATER).Length > 0);
+
+		Do("frames 900");
+		Assert.True(sunny.Playing);
+		Assert.False(rain.Playing);
+		Assert.Equal(0f, sunny.VolumeDb);
 	}
 
 	[Fact]

@@ -180,8 +180,9 @@ public partial class CameraManager : Node2D
     }
 
     // --- Zoom handlers ---
-    private void HandleZoomIn() => HandleZoomStep(1);
-    private void HandleZoomOut() => HandleZoomStep(-1);
+    // Zooming in halves PixelScale, which doubles the camera zoom.
+    private void HandleZoomIn() => HandleZoomStep(-1);
+    private void HandleZoomOut() => HandleZoomStep(1);
     private void HandleRecenter() => CenterOnWorld();
 
     /// <summary>

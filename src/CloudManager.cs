@@ -218,7 +218,7 @@ public partial class CloudManager : Node
             _fadeTween.Kill();
         }
 
-        _fadeTween = CreateTween();
+        _fadeTween = CreateTween().SetParallel();
 
         if (_isRaining)
         {
@@ -226,9 +226,8 @@ public partial class CloudManager : Node
             // and is just faded down.
             if (!_rainPlayer.Playing) _rainPlayer.Play();
 
-            // Both properties tween in parallel only if the tween's default is parallel; with
-            // sequential steps the fade-out would follow the fade-in, taking twice
-            // CrossfadeSeconds.
+            // The tween is parallel, so the fade-out runs alongside the fade-in and the crossfade
+            // takes CrossfadeSeconds.
             _fadeTween.TweenProperty(_rainPlayer, "volume_db", 0.0f, CrossfadeSeconds);
             _fadeTween.TweenProperty(_sunnyPlayer, "volume_db", -80.0f, CrossfadeSeconds);
         }

@@ -106,11 +106,12 @@ public partial class ElementSelector : Control
             if (tile is ElementTile et)
             {
                 et.SetDisplayName(displayName);
+                et.SetIcon(blueprint.Icon);
                 et.SetElementId(mat.ToString());
             }
 
-            // Name and icon are also set on the child nodes directly, because ElementTile setters
-            // do nothing before the tile enters the tree.
+            // Name and icon are also set on the child nodes directly; ElementTile setters only
+            // store them until the tile enters the tree.
             var nameLabel = tile.GetNodeOrNull<Label>("VBox/Name");
             if (nameLabel != null) nameLabel.Text = displayName;
 
@@ -159,6 +160,7 @@ public partial class ElementSelector : Control
             if (tile is ElementTile et)
             {
                 et.SetDisplayName(displayName);
+                et.SetIcon(blueprint.Icon);
                 et.SetElementId(mat.ToString());
             }
 
@@ -197,7 +199,7 @@ public partial class ElementSelector : Control
     {
         _recent.Remove(material);
         _recent.Insert(0, material);
-        if (_recent.Count > 3)
+        while (_recent.Count > 3)
             _recent.RemoveAt(_recent.Count - 1);
 
         // Persist

@@ -15,12 +15,14 @@ public partial class ElementTile : Button
     public Texture2D IconTexture { get; set; }
 
     /// <summary>
-    /// Setters called before this only store values, because _name and _icon are still null.
+    /// Setters called before this only store values, because _name and _icon are still null, so
+    /// the stored values are shown here.
     /// </summary>
     public override void _Ready()
     {
         _icon = GetNodeOrNull<TextureRect>("VBox/Icon");
         _name = GetNodeOrNull<Label>("VBox/Name");
+        SyncVisuals();
     }
 
     /// <summary>

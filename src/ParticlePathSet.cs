@@ -45,7 +45,8 @@ public sealed class ParticlePathSet
         
 
         using var f = FileAccess.Open(jsonPath, FileAccess.ModeFlags.Read);
-        var root = JsonDocument.Parse(f.GetAsText()).RootElement;
+        using var document = JsonDocument.Parse(f.GetAsText());
+        var root = document.RootElement;
 
         //  Metadata
         var metaElement = root.GetProperty("meta");

@@ -51,12 +51,12 @@ public partial class SettingsMenu : Control
     }
     
     /// <summary>
-    /// The bus name doubles as the key prefix, so "sfx" is stored as "sfx_volume"; an unknown bus
-    /// is still saved but not applied.
+    /// The bus name doubles as the key prefix, so "sfx" is stored as "sfx_volume"; "master" is
+    /// Godot's "Master" bus. An unknown bus is still saved but not applied.
     /// </summary>
     private void OnVolumeChanged(string bus, double value)
     {
-        var busIndex = AudioServer.GetBusIndex(bus);
+        var busIndex = AudioServer.GetBusIndex(bus == "master" ? "Master" : bus);
         if (busIndex >= 0)
             AudioServer.SetBusVolumeDb(busIndex, Mathf.LinearToDb((float)value));
         

@@ -175,9 +175,9 @@ public partial class SimulationManager : Node
     // -------------------- Lifecycle --------------------
     public override void _EnterTree()
     {
-        // Instance is set on entering the tree, before _Ready. Until _Ready runs, Simulation is
-        // still null.
-        Instance = this;
+        // Instance is set on entering the tree, before _Ready, unless another manager holds it,
+        // so that _Ready can tell a duplicate. Until _Ready runs, Simulation is still null.
+        Instance ??= this;
     }
 
     public override void _Ready()

@@ -22,9 +22,6 @@ public partial class UIButtons : VBoxContainer
 	/// </summary>
 	public override void _Ready()
 	{
-		// Start overlay with an initial timeout.
-		_explosionOverlay?.Start(0.5f);
-		
 		// Touch devices get MobileScale, e.g. 32x32 buttons become 48x48 at 1.5; desktop keeps
 		// 1.0.
 		float scaleFactor = (OS.HasFeature("mobile") || DisplayServer.IsTouchscreenAvailable())
@@ -51,6 +48,9 @@ public partial class UIButtons : VBoxContainer
 				GD.PrintErr("Overlay de cooldown não encontrado como filho do botão de explosão!");
 			}
 		}
+
+		// Start overlay with an initial timeout.
+		_explosionOverlay?.Start(0.5f);
 		
 		// Relative path ties this to the scene layout; if Brush is not found, cooldown and
 		// material events are never wired.

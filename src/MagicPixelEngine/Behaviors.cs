@@ -23,9 +23,9 @@ namespace MagicPixelEngine
 		// Ação única - chamada quando delay acabou
 		public bool ExecuteAction(MagicPixel pixel, SlidingBuffer buffer, int x, int y)
 		{
-			// Velocity path is taken only when both components are nonzero; purely horizontal or
-			// vertical velocity falls through to normal flow.
-			if (pixel.Data.Velocity.X != 0 && pixel.Data.Velocity.Y != 0)
+			// Velocity path is taken when either component is nonzero, so a purely horizontal or
+			// vertical throw moves the pixel too.
+			if (pixel.Data.Velocity.X != 0 || pixel.Data.Velocity.Y != 0)
 			{
 				VelocityMovement.MoveWithVelocity(pixel, buffer, x, y);
 				return true;

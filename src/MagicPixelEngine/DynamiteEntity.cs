@@ -241,6 +241,9 @@ public partial class DynamiteEntity : Entity
         // slices while the body sweeps; Max(1, …) guards against division by zero.
         int  steps  = Math.Max(1, absX + absY);
         float stepD = delta / steps;
+        // Update has already turned the body by the whole tick, so that turn is taken back and
+        // the sweep applies it again slice by slice.
+        rotationAngle -= angularVelocity * delta;
 
         int sX = Math.Sign(offset.X);
         // X is swept fully before Y, so a diagonal move is handled as two axis-aligned moves and

@@ -28,6 +28,7 @@ public abstract partial class Entity : Node, ICameraTarget
     protected readonly List<Vector2I> occupiedCells = new();
 
     protected bool isActive = true;
+    private bool _destroyed;
 
     /// <summary>
     /// Buffer events are subscribed here and unsubscribed in Destroy. Any path that skips Destroy
@@ -52,8 +53,8 @@ public abstract partial class Entity : Node, ICameraTarget
 
     public override void _ExitTree()
     {
-        // Destroy calls QueueFree, which leads back here. The isActive guard in Destroy makes that
-        // second call return immediately.
+        // Destroy calls QueueFree, which leads back here. The destroyed guard in Destroy makes
+        // that second call return immediately.
         Destroy();
     }
 
@@ -71,7 +72,9 @@ public abstract partial class Entity : Node, ICameraTarget
 
     public virtual void Destroy()
     {
-        if (!isActive) return;
+        // A paused entity (SetActive(false)) is still torn down; only a second call returns.
+        if (_destroyed) return;
+        _destroyed = true;
         isActive = false;
 
         foreach (PixelEntry entry in da.Values)

@@ -45,7 +45,16 @@ namespace MagicPixelEngine
             var options = new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true, IncludeFields = true };
             // Property names match regardless of case, so "position" and "Position" in the file
             // both bind. Fields are included because Godot's vectors hold X and Y as fields.
-            var sceneDef = System.Text.Json.JsonSerializer.Deserialize<SceneDefinition>(jsonText, options);
+            SceneDefinition sceneDef;
+            try
+            {
+                sceneDef = System.Text.Json.JsonSerializer.Deserialize<SceneDefinition>(jsonText, options);
+            }
+            catch (System.Text.Json.JsonException e)
+            {
+                GD.PrintErr($"EntityLoader: Failed to parse entities from JSON: {e.Message}");
+                return;
+            }
 
             if (sceneDef?.Entities == null)
             {

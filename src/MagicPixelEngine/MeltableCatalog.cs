@@ -35,7 +35,7 @@ namespace MagicPixelEngine
                 { MaterialType.ICE, new MeltableProperties { MeltingPoint = 0, MeltedMaterial = MaterialType.WATER } },
                 { MaterialType.RED_SLIME_ICE, new MeltableProperties { MeltingPoint = 0, MeltedMaterial = MaterialType.BLOOD } },
                 { MaterialType.BRIMSTONE, new MeltableProperties { MeltingPoint = 0, MeltedMaterial = MaterialType.WATER } },
-                { MaterialType.ROCK, new MeltableProperties { MeltingPoint = 1200, MeltedMaterial = MaterialType.LAVA } },
+                { MaterialType.ROCK, new MeltableProperties { MeltingPoint = 1000, MeltedMaterial = MaterialType.LAVA } },
             };
         }
 

@@ -360,7 +360,12 @@ namespace MagicPixelEngine
                 else { targetCell.Pixel = result; }
                 if (targetChild != null) { targetChild.Parent = result; }
 
-                _targetPixel.Detach();
+                // Only the target's own links are cleared: Detach would rejoin its neighbours to
+                // each other and cut the result out of the chain.
+                _targetPixel.Parent = _targetPixel.Child = null;
+                // Both pixels are used up by the blend and are released like destroyed ones.
+                _actionPixel.Data.Flags |= (uint)PixelFlags.MarkedForDeletion;
+                _targetPixel.Data.Flags |= (uint)PixelFlags.MarkedForDeletion;
 
                 if (result.Data.Ttl > 0) // If the result pixel has a TTL, schedule its expiration at the target cell.
                 {
@@ -453,6 +458,7 @@ namespace MagicPixelEngine
             // 6. Dissolve pixel connections for the old pixel.
             _pixelToMutate.Parent = null;
             _pixelToMutate.Child = null;
+            _pixelToMutate.Data.Flags |= (uint)PixelFlags.MarkedForDeletion;
 
             // 7. Schedule TTL expiration for the new pixel at its new cell position if it has TTL.
             if (newPixel.Data.Ttl > 0)

@@ -158,11 +158,11 @@ namespace MagicPixelEngine
             // processa SSD do tracker
             _tracker.ProcessAndClear(i =>
             {
-                // The tracker hands out the buffer's indexes, rows of 512 cells from the buffer's
-                // origin: i = 1030 is world (origin.X + 6, origin.Y + 2). Cells outside the w x h
-                // screen are not drawn.
-                int x = _buffer.Origin.originX + (i & Globals.FragmentMask);
-                int y = _buffer.Origin.originY + (i >> Globals.FragmentShift);
+                // The tracker hands out the buffer's indexes, world coordinates masked to rows of
+                // 512 cells: with the origin at 0, i = 1030 is world (6, 2). The window cell with
+                // that index is drawn; cells outside the w x h screen are not.
+                int x = _buffer.Origin.originX + ((i - _buffer.Origin.originX) & Globals.FragmentMask);
+                int y = _buffer.Origin.originY + (((i >> Globals.FragmentShift) - _buffer.Origin.originY) & Globals.FragmentMask);
                 if ((uint)x >= (uint)w || (uint)y >= (uint)h)
                     return;
 
@@ -243,10 +243,10 @@ namespace MagicPixelEngine
                 _imgColor.Fill(Globals.EMPTY_COLOUR);
                 _imgAttr.Fill(new Color(0, 0, 0, 0));
 
-                // An existing texture is updated in place rather than replaced, so materials that
-                // already reference it keep working.
-                if (_texColor == null) _texColor = ImageTexture.CreateFromImage(_imgColor); else _texColor.Update(_imgColor);
-                if (_texAttr == null) _texAttr = ImageTexture.CreateFromImage(_imgAttr); else _texAttr.Update(_imgAttr);
+                // An existing texture gets the new image in place rather than being replaced, so
+                // materials that already reference it keep working; SetImage also takes a new size.
+                if (_texColor == null) _texColor = ImageTexture.CreateFromImage(_imgColor); else _texColor.SetImage(_imgColor);
+                if (_texAttr == null) _texAttr = ImageTexture.CreateFromImage(_imgAttr); else _texAttr.SetImage(_imgAttr);
 
                 // Re-binds the targets so they use the texture and parameters built for the new
                 // size.

@@ -215,7 +215,7 @@ public abstract partial class PixelSpriteBase : Entity
 			if (_frameCount > 0)
 			{
 				// Pause on last frame for one-shot animations
-				bool isOneShot = _currentAnim == "ascend" || _currentAnim == "descend" || _currentAnim == "land";
+				bool isOneShot = _currentAnim.Replace("_egg", "") is "ascend" or "descend" or "land";
 				// One-shot animations hold their last frame instead of wrapping to frame 0.
 				if (!isOneShot || _animFrame < _frameCount - 1)
 				{

@@ -207,13 +207,13 @@ public partial class Simulation : Node
     /// <summary>Returns the chunk for chunk índexes, or null if the fragment is not loaded.</summary>
     public Chunk? GetChunk(int chunkX, int chunkY)
     {
-        // Integer division and % truncate toward zero. A negative chunk index therefore maps to
-        // fragment 0 with a negative local index instead of flooring. This holds 32 chunks per
+        // The shift floors and the mask wraps, so a negative chunk index maps to the fragment on
+        // its left or above: chunk -1 is local chunk 31 of fragment -1. This holds 32 chunks per
         // fragment axis.
-        int fx = chunkX / 32;
-        int fy = chunkY / 32;
+        int fx = chunkX >> 5;
+        int fy = chunkY >> 5;
         if (!TryGetFragment(fx, fy, out var frag)) return null;
-        return frag.GetChunk(chunkX % 32, chunkY % 32);
+        return frag.GetChunk(chunkX & 31, chunkY & 31);
     }
 
     // -----------------------------------------------------------------

@@ -84,11 +84,11 @@ public sealed class SlidingBuffer
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public int GetIndex(int wx, int wy)
     {
-        // Subtracting the origin and masking wraps any world coordinate into the ring. With origin
-        // 512 and width 512, wx 1030 maps to x 6. Out-of-window coordinates alias onto live cells,
-        // so callers check InBounds first.
-        int x = (wx - _originX) & _maskX;
-        int y = (wy - _originY) & _maskY;
+        // Masking wraps any world coordinate into the ring, so a cell keeps its index while the
+        // origin slides. With width 512, wx 1030 maps to x 6. Out-of-window coordinates alias onto
+        // live cells, so callers check InBounds first.
+        int x = wx & _maskX;
+        int y = wy & _maskY;
         // The row shift replaces y*Width. With width 512 the shift is 9, so (6,2) becomes index
         // 1030.
         return (y << _shiftX) | x;
@@ -150,29 +150,26 @@ public sealed class SlidingBuffer
         if (dx != 0)
         {
             int sgnX = Math.Sign(dx);
-            // Only whole 512-pixel strips are reloaded and cleared. A dx smaller than 512 moves
-            // the origin without clearing anything. This assumes strips of exactly 512 wide, equal
-            // to the default Width.
-            int stripsX = Math.Abs(dx) >> 9;   // 512 = 2^9
+            // Each strip is one freshly exposed column, reloaded and cleared; a shift of Width or
+            // more exposes the whole window.
+            int stripsX = Math.Min(Math.Abs(dx), Width);
             // The origin moves before the strips are computed, so strip positions are relative to
-            // the new window. For a positive shift, the newest strip is the rightmost 512 columns.
+            // the new window. For a positive shift, the newest strips are the rightmost columns.
             _originX += dx;
 
             for (int i = 0; i < stripsX; i++)
             {
                 int wxStrip = sgnX > 0
-                    ? _originX + Width - ((i + 1) << 9)
-                    : _originX + (i << 9);
+                    ? _originX + Width - (i + 1)
+                    : _originX + i;
 
-                // Masking the strip's world X gives its starting buffer column, because strip
-                // positions are multiples of 512 from the origin.
+                // Masking the strip's world X gives its buffer column.
                 int baseX = wxStrip & _maskX;
 
                 if (loader != null)
                     loader(wxStrip, _originY, baseX, true);
 
-                // This clears one column per row by stepping the index by Width. It clears only
-                // column baseX, not the full strip width.
+                // This clears the column in every row by stepping the index by Width.
                 for (int y = 0, idx = baseX; y < Height; y++, idx += Width)
                 {
                     _cells[idx] = default;
@@ -183,14 +180,14 @@ public sealed class SlidingBuffer
         if (dy != 0)
         {
             int sgnY = Math.Sign(dy);
-            int stripsY = Math.Abs(dy) >> 9;
+            int stripsY = Math.Min(Math.Abs(dy), Height);
             _originY += dy;
 
             for (int i = 0; i < stripsY; i++)
             {
                 int wyStrip = sgnY > 0
-                    ? _originY + Height - ((i + 1) << 9)
-                    : _originY + (i << 9);
+                    ? _originY + Height - (i + 1)
+                    : _originY + i;
 
                 int baseY = wyStrip & _maskY;
 

@@ -19,7 +19,7 @@ namespace MagicPixelEngine
         public bool ExecuteAction(MagicPixel pixel, SlidingBuffer buffer, int x, int y)
         {
             // Handle throwing logic first. If this action is taken, the pixel was thrown.
-            if (pixel.Data.Velocity.X != 0 && pixel.Data.Velocity.Y != 0)
+            if (pixel.Data.Velocity.X != 0 || pixel.Data.Velocity.Y != 0)
             {
                 // Velocity movement takes over completely, so the gravity steps below are skipped
                 // for this action.

@@ -139,8 +139,18 @@ namespace Godot
 			return texture;
 		}
 
-		internal void SetImage(Image image) => _image = image.Copy();
-		public void Update(Image image) => _image = image.Copy();
+		public void SetImage(Image image) => _image = image.Copy();
+
+		// As in Godot, an update must keep the texture's size; SetImage changes it.
+		public void Update(Image image)
+		{
+			if (_image != null && (image.GetWidth() != _image.GetWidth() || image.GetHeight() != _image.GetHeight()))
+			{
+				GD.PushError("The new image dimensions must match the texture size.");
+				return;
+			}
+			_image = image.Copy();
+		}
 
 		public override int GetWidth() => _image?.GetWidth() ?? 0;
 		public override int GetHeight() => _image?.GetHeight() ?? 0;

@@ -261,6 +261,7 @@ namespace Godot
 		private readonly List<PropertyTweener> _steps = new();
 		private int _current;
 		private bool _running = true;
+		private bool _parallel;
 
 		internal Tween(Node boundNode) { _boundNode = boundNode; }
 
@@ -269,6 +270,12 @@ namespace Godot
 			var tweener = new PropertyTweener(@object, property.ToString().TrimStart(':'), finalVal, duration);
 			_steps.Add(tweener);
 			return tweener;
+		}
+
+		public Tween SetParallel(bool parallel = true)
+		{
+			_parallel = parallel;
+			return this;
 		}
 
 		public bool IsRunning() => _running;
@@ -281,7 +288,16 @@ namespace Godot
 				return _running = false;
 			if (_boundNode != null && !_boundNode.IsInsideTree())
 				return true;
-			while (_current < _steps.Count)
+			// Parallel steps all advance by the frame's time; the tween ends with the longest.
+			if (_parallel)
+			{
+				bool busy = false;
+				foreach (PropertyTweener step in _steps)
+					busy |= step.Advance(delta) < 0;
+				if (busy)
+					return true;
+			}
+			while (!_parallel && _current < _steps.Count)
 			{
 				delta = _steps[_current].Advance(delta);
 				if (delta < 0)

@@ -56,6 +56,11 @@ public sealed class GameJobsTests : GameTest
 		uint frame = SimulationManager.Instance.Frame;
 		Do("frames 5");
 		Assert.Equal(frame + 5, SimulationManager.Instance.Frame);
+
+		// A new simulation size reaches the texture the Sprite2D shows.
+		Globals.SetSimulationSize(320, 160);
+		Do("frames 1");
+		Assert.Equal(new Vector2I(320, 160), Screen().GetSize());
 	}
 
 	[Fact]
@@ -96,8 +101,15 @@ public sealed class GameJobsTests : GameTest
 		Paint(220, 120, frames: 2);
 		Paint(220, 120);
 
-		Assert.Single(Sim.EntityManager.GetEntities().OfType<DynamiteEntity>());
+		var dynamite = Assert.Single(Sim.EntityManager.GetEntities().OfType<DynamiteEntity>());
 		Assert.True(Main.GetNode<PieCooldownOverlay>(Bar + "Button/PieCooldownOverlay").Visible);
+
+		// Falling 5 cells in a tick while spinning at 1 rad/s, the body turns by one tick's worth.
+		typeof(DynamiteEntity).GetField("velocity", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dynamite, new Vector2(0, 300));
+		typeof(DynamiteEntity).GetField("angularVelocity", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dynamite, 1f);
+		float angle = Field<float>(dynamite, "rotationAngle");
+		dynamite.Update();
+		Assert.InRange(Field<float>(dynamite, "rotationAngle") - angle, 0.9f / 60, 1.1f / 60);
 
 		Do("frames 300");
 		Assert.Empty(Sim.EntityManager.GetEntities().OfType<DynamiteEntity>());
@@ -122,6 +134,15 @@ public sealed class GameJobsTests : GameTest
 		Assert.Equal(MaterialType.SAND, Main.GetNode<ElementSelector>("UI/ElementSelector").GetCurrentMaterial());
 		Assert.Equal(new[] { "SAND", "WOOD", "ROCK" },
 			Main.GetNode("UI/ElementSelector/VBoxContainer/RecentBox/RecentGrid").GetChildren().OfType<ElementTile>().Select(tile => tile.ElementId));
+
+		// A tile given its name and icon before it enters the tree shows them.
+		var tile = GD.Load<PackedScene>("res://scenes/ui/ElementTile.tscn").Instantiate<ElementTile>();
+		var icon = MagicPixelFactory.Database.Materials[MaterialType.SAND].Icon;
+		tile.SetDisplayName("Sand");
+		tile.SetIcon(icon);
+		Main.AddChild(tile);
+		Assert.Equal("Sand", tile.GetNode<Label>("VBox/Name").Text);
+		Assert.Same(icon, tile.GetNode<TextureRect>("VBox/Icon").Texture);
 	}
 
 	[Fact]
@@ -186,11 +207,11 @@ public sealed class GameJobsTests : GameTest
 
 			Do("pointer 100 50");
 			Vector2 aimed = WorldUnderPointer();
-			Do("press zoom_out", "frames 1", "release zoom_out", "frames 1");
+			Do("press zoom_in", "frames 1", "release zoom_in", "frames 1");
 			Assert.Equal(new Vector2(4, 4), camera.Zoom);
 			Assert.True((WorldUnderPointer() - aimed).LengthSquared() <= 1);
 
-			Do("press zoom_out", "frames 1", "release zoom_out", "frames 1");
+			Do("press zoom_in", "frames 1", "release zoom_in", "frames 1");
 			Assert.Equal(new Vector2(4, 4), camera.Zoom);
 
 			Do("press camera_pan_right", "frames 60", "release camera_pan_right");
@@ -199,7 +220,7 @@ public sealed class GameJobsTests : GameTest
 			Do("press pause", "frames 1", "release pause", "frames 1");
 			Assert.Equal(new Vector2(160, 90), camera.Position);
 
-			Do("press zoom_in", "frames 1", "release zoom_in");
+			Do("press zoom_out", "frames 1", "release zoom_out");
 			Assert.Equal(new Vector2(2, 2), camera.Zoom);
 		}
 		finally
@@ -237,11 +258,15 @@ public sealed class GameJobsTests : GameTest
 		Do("frames 3");
 		Assert.True(cloud.IsDestroyed || cloud.GetCameraFocusPosition().X > x);
 
-		// The day track lasts 30 s, the rain track 15 s; a crossfade takes 2 s.
+		// The day track lasts 30 s, the rain track 15 s; a crossfade takes 2 s, both tracks fading
+		// at once.
 		Do("frames 1790");
 		Assert.True(sunny.Playing);
 		Assert.False(rain.Playing);
-		Do("frames 250");
+		Do("frames 66");
+		Assert.InRange(sunny.VolumeDb, -50f, -30f);
+		Assert.InRange(rain.VolumeDb, -50f, -30f);
+		Do("frames 184");
 		Assert.False(sunny.Playing);
 		Assert.True(rain.Playing);
 		Assert.Equal(0f, rain.VolumeDb);
@@ -273,6 +298,15 @@ public sealed class GameJobsTests : GameTest
 		float groundY = avatar.GetCameraFocusPosition().Y;
 		Do("press jump", "frames 4");
 		Assert.True(avatar.GetCameraFocusPosition().Y < groundY);
+
+		// An entity paused and then removed from the tree takes its pixels with it.
+		var egg = entities.OfType<ItemEntity>().Single();
+		var cells = egg.GetOccupiedCells();
+		Assert.NotEmpty(cells);
+		egg.SetActive(false);
+		egg.QueueFree();
+		Do("frames 1");
+		Assert.All(cells, cell => Assert.True(Sim.Buffer.At(cell.X, cell.Y).IsEmpty));
 	}
 
 	[Fact]
@@ -283,9 +317,11 @@ public sealed class GameJobsTests : GameTest
 		Assert.True(Main.GetNode<Control>("SettingsMenu").Visible);
 		try
 		{
-			Do("slider SettingsMenu/VBoxContainer/MusicVolume/HSlider 0.25", "click SettingsMenu/VBoxContainer/Fullscreen");
+			Do("slider SettingsMenu/VBoxContainer/MusicVolume/HSlider 0.25", "slider SettingsMenu/VBoxContainer/MasterVolume/HSlider 0.5",
+				"click SettingsMenu/VBoxContainer/Fullscreen");
 			Assert.Equal(DisplayServer.WindowMode.Fullscreen, DisplayServer.WindowGetMode());
 			Assert.Equal(Mathf.LinearToDb(0.25f), AudioServer.GetBusVolumeDb(AudioServer.GetBusIndex("music")));
+			Assert.Equal(Mathf.LinearToDb(0.5f), AudioServer.GetBusVolumeDb(AudioServer.GetBusIndex("Master")));
 			var saved = new ConfigFile();
 			saved.Load("user://settings.cfg");
 			Assert.Equal(0.25f, (float)saved.GetValue("audio", "music_volume"));
@@ -417,5 +453,21 @@ public sealed class GameJobsTests : GameTest
 		Assert.Equal(0, Cells(MaterialType.SAND).Length + Cells(MaterialType.STEAM).Length);
 		var screen = Screen();
 		Assert.True(Enumerable.Range(0, 320 * 180).All(i => screen.GetPixel(i % 320, i / 320).A == 0));
+
+		// A slide keeps each pixel at its world place and empties every cell it exposes, for any
+		// shift.
+		var buffer = Sim.Buffer;
+		var sand = MagicPixelFactory.Make(MaterialType.SAND);
+		Assert.True(PixelPlacer.TryPlace(sand, buffer, 100, 100));
+		Assert.True(PixelPlacer.TryPlace(MagicPixelFactory.Make(MaterialType.SAND), buffer, 10, 100));
+		buffer.Slide(64, 0);
+		Assert.True(buffer.At(100, 100).ContainsPixel(sand));
+		Assert.True(buffer.At(522, 100).IsEmpty);
+		buffer.Slide(-64, 512);
+		Assert.True(buffer.At(100, 612).IsEmpty);
+		buffer.Slide(0, -512);
+		Assert.True(PixelPlacer.TryPlace(sand, buffer, 100, 100));
+		buffer.Slide(512, 0);
+		Assert.True(buffer.At(612, 100).IsEmpty);
 	}
 }

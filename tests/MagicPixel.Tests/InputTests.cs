@@ -28,7 +28,7 @@ public sealed class InputTests : GameTest
 	public void PointerOverACellAimsAtThatCellAfterAZoom()
 	{
 		var camera = Main.GetNode<Camera2D>("CameraManager/Camera2D");
-		Do("press zoom_out", "frames 1", "release zoom_out");
+		Do("press zoom_in", "frames 1", "release zoom_in");
 		Assert.Equal(new Vector2(4, 4), camera.Zoom);
 
 		// The centre of cell (100, 50), placed on screen from the camera's centre and zoom.

@@ -69,6 +69,12 @@ public sealed class SimulationTests : GameTest
 		Assert.True(waterAt.Max(p => p.X) - waterAt.Min(p => p.X) > sandAt.Max(p => p.X) - sandAt.Min(p => p.X));
 		Assert.True(Position(gas).Y < 120);
 		Assert.Equal(new Vector2I(240, 100), Position(stone));
+
+		// Thrown sideways on the floor, sand follows its velocity.
+		Pixel thrown = Paint(MaterialType.SAND, 100, 179);
+		thrown.Data.Velocity = new Vector2I(6, 0);
+		Assert.True(Behaviors.Solid.ExecuteAction(thrown, Buffer, 100, 179));
+		Assert.Equal(new Vector2I(106, 179), Position(thrown));
 	}
 
 	[Fact]
@@ -109,11 +115,12 @@ public sealed class SimulationTests : GameTest
 	{
 		Pixel blood = Paint(MaterialType.BLOOD, 200, 100);
 		Paint(MaterialType.WATER, 200, 101);
+		Paint(MaterialType.STEAM, 200, 101);
 
 		Assert.True(MovementLogic.MoveStep(blood, Buffer, 1, MovementLogic.Orientation.Down, 200, 100));
 
 		Assert.Empty(Chain(200, 100));
-		Assert.Equal(new[] { BlendLUT.Resolve(MaterialType.BLOOD, MaterialType.WATER).Value }, Chain(200, 101));
+		Assert.Equal(new[] { BlendLUT.Resolve(MaterialType.BLOOD, MaterialType.WATER).Value, MaterialType.STEAM }, Chain(200, 101));
 	}
 
 	[Fact]
@@ -129,6 +136,14 @@ public sealed class SimulationTests : GameTest
 		Assert.False(sand.HasFlag(PixelFlags.IsWet));
 		// 100 for the coating of a solid not yet burnt, then 32 for the burning.
 		Assert.Equal(132, sand.Data.WetnessCounter);
+
+		// Rock heated to the top of the 0-1000 range melts into lava.
+		Pixel heat = Paint(MaterialType.LAVA, 100, 100);
+		heat.Data.Temperature = 1000;
+		foreach (var (x, y) in new[] { (99, 99), (100, 99), (101, 99), (99, 100), (101, 100), (99, 101), (100, 101), (101, 101) })
+			Paint(MaterialType.ROCK, x, y).Data.Temperature = 1000;
+		HeatSourceInteractor.Execute(heat, Buffer, 100, 100);
+		Assert.Equal(2, Enumerable.Range(99, 3).Sum(x => Enumerable.Range(99, 3).Count(y => Chain(x, y).SequenceEqual(new[] { MaterialType.LAVA }))));
 	}
 
 	[Fact]

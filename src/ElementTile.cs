@@ -15,8 +15,8 @@ public partial class ElementTile : Button
     public Texture2D IconTexture { get; set; }
 
     /// <summary>
-    /// Setters called before this only store values, because _name and _icon are still null, so
-    /// the stored values are shown here.
+    /// Setters called before this only store values, because _name and _icon are still null; the
+    /// stored values are shown here.
     /// </summary>
     public override void _Ready()
     {

@@ -54,7 +54,7 @@ public partial class CloudEntity : Entity
             ? new Color(0.6f, 0.6f, 0.65f, 0.6f)
             : new Color(1.0f, 1.0f, 1.0f, 0.5f);
 
-        foreach (PixelEntry entry in da.Values)
+        foreach (PixelEntry entry in pixelEntries.Values)
         {
             // Entries whose pixel the buffer has already removed are skipped. Their Pixel may no
             // longer be in the grid.
@@ -64,7 +64,7 @@ public partial class CloudEntity : Entity
 
     protected override void Spawn()
     {
-        // Keys only advance on a successful placement, so da keys run 0..n-1 with no gaps, even
+        // Keys only advance on a successful placement, so pixelEntries keys run 0..n-1 with no gaps, even
         // when cells are clipped or already occupied.
         int spawnOrder = 0;
         for (int y = 0; y < _size.Y; y++)
@@ -86,7 +86,7 @@ public partial class CloudEntity : Entity
 
                 if (PixelPlacer.TryPlace(steamPixel, buffer, pos.X, pos.Y))
                 {
-                    da[spawnOrder] = entry;
+                    pixelEntries[spawnOrder] = entry;
                     _pixelToOriginalRgb[steamPixel] = spawnOrder;
                     spawnOrder++;
                 }
@@ -126,7 +126,7 @@ public partial class CloudEntity : Entity
                     if (dropPos.X >= 0 && dropPos.X < Globals.SimulationWidth && buffer.At(dropPos.X, dropPos.Y).IsEmpty)
                     {
                         MagicPixel waterDrop = MagicPixelFactory.Make(MaterialType.WATER);
-                        // Drops are not added to da. Once placed they are ordinary water and do
+                        // Drops are not added to pixelEntries. Once placed they are ordinary water and do
                         // not belong to the cloud.
                         PixelPlacer.TryPlace(waterDrop, buffer, dropPos.X, dropPos.Y);
                     }
@@ -140,7 +140,7 @@ public partial class CloudEntity : Entity
         HashSet<int> pixelsRequestingDeath = new();
 
         // Phase 1: Calculate Intents
-        foreach ((int key, PixelEntry entry) in da)
+        foreach ((int key, PixelEntry entry) in pixelEntries)
         {
             if (entry.IsDestroyed) continue;
 
@@ -173,7 +173,7 @@ public partial class CloudEntity : Entity
         // Phase 2: Detach Execution
         // First, detach all pixels that are moving or dying to ensure we don't ghost-destroy 
         // our own pixels when we swap positions.
-        foreach ((int key, PixelEntry entry) in da)
+        foreach ((int key, PixelEntry entry) in pixelEntries)
         {
             // All movers are detached before any are re-placed. Otherwise a pixel moving into a
             // cell still held by a sibling would collide with or destroy it.
@@ -190,29 +190,29 @@ public partial class CloudEntity : Entity
         {
             // Dying pixels were already detached in the previous phase. Dropping their entries
             // here keeps Destroy from acting on them again later.
-            if (da.TryGetValue(key, out PixelEntry entry))
+            if (pixelEntries.TryGetValue(key, out PixelEntry entry))
             {
                 // Unregister death mapping
                 if (_pixelToOriginalRgb.ContainsKey(entry.Pixel))
                     _pixelToOriginalRgb.Remove(entry.Pixel);
 
-                da.Remove(key);
+                pixelEntries.Remove(key);
             }
         }
 
         // Phase 4: Re-attachment
         foreach ((int key, Vector2I targetPos) in requestedMoves)
         {
-            if (da.TryGetValue(key, out PixelEntry entry))
+            if (pixelEntries.TryGetValue(key, out PixelEntry entry))
             {
                 entry.Position = targetPos;
-                // Entries that were not in da, such as deaths handled above, are never re-placed.
+                // Entries that were not in pixelEntries, such as deaths handled above, are never re-placed.
                 PixelPlacer.TryPlace(entry.Pixel, buffer, targetPos.X, targetPos.Y);
             }
         }
 
         // Check if there are no more pixels
-        if (da.Count == 0)
+        if (pixelEntries.Count == 0)
         {
             // Once every pixel has left the grid or been blocked, the cloud removes itself.
             // position is not advanced.

@@ -19,7 +19,7 @@ public abstract partial class Entity : Node, ICameraTarget
     /// <summary>
     /// Registered in dictionary as value of pixels array (small array of pixels form the entity)
     /// </summary>
-    protected readonly Dictionary<int, PixelEntry> da = new(); //Dictionary Arr ;P
+    protected readonly Dictionary<int, PixelEntry> pixelEntries = new();
 
     // Helper for fast lookup during buffer events
     protected readonly Dictionary<MagicPixel, int> _pixelToOriginalRgb = new();
@@ -77,7 +77,7 @@ public abstract partial class Entity : Node, ICameraTarget
         _destroyed = true;
         isActive = false;
 
-        foreach (PixelEntry entry in da.Values)
+        foreach (PixelEntry entry in pixelEntries.Values)
         {
             // Position.X == -1 marks an entry with no cell in the grid. Such entries, and pixels
             // the buffer already removed, are not destroyed again.
@@ -87,7 +87,7 @@ public abstract partial class Entity : Node, ICameraTarget
             }
         }
 
-        da.Clear();
+        pixelEntries.Clear();
         _pixelToOriginalRgb.Clear();
         occupiedCells.Clear();
 
@@ -101,14 +101,14 @@ public abstract partial class Entity : Node, ICameraTarget
 
     private void OnPixelReplaced(MagicPixel oldPix, MagicPixel newPix)
     {
-        // When the buffer swaps a pixel object in place, the new object inherits the same da key.
+        // When the buffer swaps a pixel object in place, the new object inherits the same pixelEntries key.
         // The entry is revived and points at it.
         if (_pixelToOriginalRgb.TryGetValue(oldPix, out int oldRgb))
         {
             _pixelToOriginalRgb.Remove(oldPix);
             _pixelToOriginalRgb[newPix] = oldRgb;
 
-            if (da.TryGetValue(oldRgb, out PixelEntry entry))
+            if (pixelEntries.TryGetValue(oldRgb, out PixelEntry entry))
             {
                 entry.Pixel = newPix;
                 entry.IsDestroyed = false;
@@ -118,11 +118,11 @@ public abstract partial class Entity : Node, ICameraTarget
 
     private void OnPixelRemoved(MagicPixel removedPix)
     {
-        // The entry stays in da but is marked destroyed, so key order is preserved. Only the
+        // The entry stays in pixelEntries but is marked destroyed, so key order is preserved. Only the
         // reverse lookup is dropped.
         if (_pixelToOriginalRgb.TryGetValue(removedPix, out int oldRgb))
         {
-            if (da.TryGetValue(oldRgb, out PixelEntry entry))
+            if (pixelEntries.TryGetValue(oldRgb, out PixelEntry entry))
             {
                 entry.IsDestroyed = true;
             }
@@ -162,7 +162,7 @@ public abstract partial class Entity : Node, ICameraTarget
     protected virtual void UpdateOccupiedCells()
     {
         occupiedCells.Clear();
-        foreach ((int _, PixelEntry entry) in da)
+        foreach ((int _, PixelEntry entry) in pixelEntries)
         {
             if (!entry.IsDestroyed && entry.Position.X != -1)
             {
@@ -193,9 +193,9 @@ public abstract partial class Entity : Node, ICameraTarget
     protected sealed class PixelEntry
     {
         /// <summary>
-        /// This is the key under which the entry is stored in da.
+        /// This is the key under which the entry is stored in pixelEntries.
         /// </summary>
-        public readonly int Order; // original index in da
+        public readonly int Order; // original index in pixelEntries
         public bool IsDestroyed;
         public MagicPixel Pixel; // Used for tracking removed
         public Vector2I Position; // -1, -1 if destroyed

@@ -40,7 +40,7 @@ namespace MagicPixelEngine
                 p.Data.StackingOrder = stackOrder;
                 // (-1, -1) marks an entry as not yet placed in the buffer; MoveCharacterOneStep
                 // skips detaching such entries.
-                da[rgb] = new PixelEntry(p, new Vector2I(-1, -1), stackOrder);
+                pixelEntries[rgb] = new PixelEntry(p, new Vector2I(-1, -1), stackOrder);
                 _pixelToOriginalRgb[p] = rgb;
                 stackOrder++;
             }
@@ -97,7 +97,7 @@ namespace MagicPixelEngine
             if (!canMove) return false;
             // Every pixel is detached before any is re-placed, so no pixel lands on a cell still
             // held by this item.
-            foreach (var entry in da.Values) if (!entry.IsDestroyed && entry.Position.X != -1) { buffer.DetachPixel(entry.Position.X, entry.Position.Y, entry.Pixel); entry.Position = new(-1, -1); }
+            foreach (var entry in pixelEntries.Values) if (!entry.IsDestroyed && entry.Position.X != -1) { buffer.DetachPixel(entry.Position.X, entry.Position.Y, entry.Pixel); entry.Position = new(-1, -1); }
             position += moveOffset;
             PlaceAllPixels();
             return true;
@@ -132,7 +132,7 @@ namespace MagicPixelEngine
 
         private bool ForEachActivePixel(Func<PixelEntry, int, Vector2I, bool> processor)
         {
-            foreach (var (rgb, entry) in da)
+            foreach (var (rgb, entry) in pixelEntries)
             {
                 if (entry.IsDestroyed) continue;
                 var track = _paths.Tracks[rgb]["default"];
@@ -153,7 +153,7 @@ namespace MagicPixelEngine
 
         public void ApplyColourMaps()
         {
-            foreach (var (rgb, entry) in da)
+            foreach (var (rgb, entry) in pixelEntries)
             {
                 if (entry.IsDestroyed) continue;
                 var finalColor = RgbIntToColor(rgb);

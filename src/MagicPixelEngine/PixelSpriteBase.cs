@@ -77,7 +77,7 @@ public abstract partial class PixelSpriteBase : Entity
 			
 			// Pixels start unplaced at (-1, -1). Stacking order follows ColourOrder, and the byte
 			// wraps to 0 after 255.
-			da[rgb] = new PixelEntry(pix, new Vector2I(-1, -1), stackOrder);
+			pixelEntries[rgb] = new PixelEntry(pix, new Vector2I(-1, -1), stackOrder);
 			_pixelToOriginalRgb[pix] = rgb;
 			stackOrder++;
 		}
@@ -106,7 +106,7 @@ public abstract partial class PixelSpriteBase : Entity
 		// A pixel swapped in by the simulation takes over the original colour key and counts as
 		// alive again.
 		_pixelToOriginalRgb[newPix] = rgb;
-		if (da.TryGetValue(rgb, out var entry))
+		if (pixelEntries.TryGetValue(rgb, out var entry))
 		{
 			entry.Pixel = newPix;
 			entry.IsDestroyed = false;
@@ -117,7 +117,7 @@ public abstract partial class PixelSpriteBase : Entity
 	{
 		if (!_pixelToOriginalRgb.TryGetValue(removedPix, out int rgb))
 			return;
-		if (da.TryGetValue(rgb, out var entry))
+		if (pixelEntries.TryGetValue(rgb, out var entry))
 			entry.IsDestroyed = true;
 		_pixelToOriginalRgb.Remove(removedPix);
 	}
@@ -133,7 +133,7 @@ public abstract partial class PixelSpriteBase : Entity
 
 	public void ApplyColourMaps()
 	{
-		foreach (var (rgb, entry) in da)
+		foreach (var (rgb, entry) in pixelEntries)
 		{
 			if (entry.IsDestroyed)
 				continue;
@@ -437,7 +437,7 @@ public abstract partial class PixelSpriteBase : Entity
 
 			// Every pixel is detached before any is placed, so the body's own cells never block
 			// its new layout.
-			foreach (var entry in da.Values)
+			foreach (var entry in pixelEntries.Values)
 			{
 				if (!entry.IsDestroyed && entry.Position.X != -1)
 				{
@@ -519,7 +519,7 @@ public abstract partial class PixelSpriteBase : Entity
 /// </summary>
 protected bool ForEachActivePixel(Func<PixelEntry, int, Vector2I, bool> processor)
 {
-	foreach (var kvp in da)
+	foreach (var kvp in pixelEntries)
 	{
 		int rgb = kvp.Key;
 		var entry = kvp.Value;

@@ -30,12 +30,5 @@ public enum PixelFlags : uint
     IsStatic = 1 << 19,
     IsDestroyed = 1 << 20,
     EmitsLight = 1 << 21,
-    NON_ENTITY_PIXEL = 1 << 22,
-
-    // Names other files use for the members above.
-    WET = IsWet,
-    BURNT = IsBurnt,
-    HARD_TO_REMOVE = NoTexture,
-    LastMovementHorizontal = LastMoveHorizontal,
-    MarkedForDeletion = IsDestroyed
+    NON_ENTITY_PIXEL = 1 << 22
 }

@@ -364,8 +364,8 @@ namespace MagicPixelEngine
                 // each other and cut the result out of the chain.
                 _targetPixel.Parent = _targetPixel.Child = null;
                 // Both pixels are used up by the blend and are released like destroyed ones.
-                _actionPixel.Data.Flags |= (uint)PixelFlags.MarkedForDeletion;
-                _targetPixel.Data.Flags |= (uint)PixelFlags.MarkedForDeletion;
+                _actionPixel.Data.Flags |= (uint)PixelFlags.IsDestroyed;
+                _targetPixel.Data.Flags |= (uint)PixelFlags.IsDestroyed;
 
                 if (result.Data.Ttl > 0) // If the result pixel has a TTL, schedule its expiration at the target cell.
                 {
@@ -458,7 +458,7 @@ namespace MagicPixelEngine
             // 6. Dissolve pixel connections for the old pixel.
             _pixelToMutate.Parent = null;
             _pixelToMutate.Child = null;
-            _pixelToMutate.Data.Flags |= (uint)PixelFlags.MarkedForDeletion;
+            _pixelToMutate.Data.Flags |= (uint)PixelFlags.IsDestroyed;
 
             // 7. Schedule TTL expiration for the new pixel at its new cell position if it has TTL.
             if (newPixel.Data.Ttl > 0)
@@ -510,9 +510,9 @@ namespace MagicPixelEngine
             // 2. Now handle it
             _pixelToDestroy.Detach();
 
-            // Given the pixel flag for MarkedForDeletion, the StepPhase will release it back to the pool safely at the end of the frame,
+            // Given the pixel flag for IsDestroyed, the StepPhase will release it back to the pool safely at the end of the frame,
             // while the rest of the simulation can continue using it since it's still alive in memory until the end of the frame.
-            _pixelToDestroy.Data.Flags |= (uint)PixelFlags.MarkedForDeletion;
+            _pixelToDestroy.Data.Flags |= (uint)PixelFlags.IsDestroyed;
 
             return ActionResult.Consumed;
         }

@@ -374,9 +374,9 @@ namespace MagicPixelEngine
             // 2) efeitos ambientais do core (se existirem)
             if (src != null)
             {
-                if ((src.Data.Flags & (uint)PixelFlags.WET) != 0) fx |= MatFx.Wet;
-                if ((src.Data.Flags & (uint)PixelFlags.BURNT) != 0) fx |= MatFx.Burnt;       // ainda está tostado
-                if ((src.Data.Flags & (uint)PixelFlags.HARD_TO_REMOVE) != 0) fx |= MatFx.NoTexture;       // ignora textura
+                if ((src.Data.Flags & (uint)PixelFlags.IsWet) != 0) fx |= MatFx.Wet;
+                if ((src.Data.Flags & (uint)PixelFlags.IsBurnt) != 0) fx |= MatFx.Burnt;       // ainda está tostado
+                if ((src.Data.Flags & (uint)PixelFlags.NoTexture) != 0) fx |= MatFx.NoTexture;       // ignora textura
             }
 
             // 3) temperatura / idade base (se o core tiver, usa aqui)

@@ -31,7 +31,7 @@ namespace MagicPixelEngine
             int moveDistance = pixel.Data.StateParam;
             // Read before any move, because TryMoveAndSetFlag rewrites this flag once a move
             // succeeds.
-            bool wasHorizontal = (pixel.Data.Flags & (uint)PixelFlags.LastMovementHorizontal) != 0;
+            bool wasHorizontal = (pixel.Data.Flags & (uint)PixelFlags.LastMoveHorizontal) != 0;
 
             // 1. If the pixel falls vertically.       
             int verticalDistance = moveDistance + GD.RandRange(0, 1); // Increase fall distance by random 0-1
@@ -76,7 +76,7 @@ namespace MagicPixelEngine
             }
 
             // 5. Settle: Could not move. Clear flag and wait to be stimulated again.
-            pixel.Data.Flags &= ~(uint)PixelFlags.LastMovementHorizontal;
+            pixel.Data.Flags &= ~(uint)PixelFlags.LastMoveHorizontal;
             // A false return leaves the pixel idle until something else schedules it again.
             return false;
         }
@@ -106,7 +106,7 @@ namespace MagicPixelEngine
         }
 
         /// <summary>
-        /// Sets LastMovementHorizontal only when the move succeeds; a failed move leaves the flag
+        /// Sets LastMoveHorizontal only when the move succeeds; a failed move leaves the flag
         /// as it was.
         /// </summary>
         private bool TryMoveAndSetFlag(MagicPixel pixel, SlidingBuffer buffer, int cost, Orientation dir, int x, int y, bool wasHorizontal)
@@ -116,11 +116,11 @@ namespace MagicPixelEngine
                 // If the move was successful, set or clear the flag based on the direction of movement.
                 if (wasHorizontal)
                 {
-                    pixel.Data.Flags |= (uint)PixelFlags.LastMovementHorizontal;
+                    pixel.Data.Flags |= (uint)PixelFlags.LastMoveHorizontal;
                 }
                 else
                 {
-                    pixel.Data.Flags &= ~(uint)PixelFlags.LastMovementHorizontal;
+                    pixel.Data.Flags &= ~(uint)PixelFlags.LastMoveHorizontal;
                 }
                 return true;
             }

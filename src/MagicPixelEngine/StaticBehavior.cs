@@ -47,11 +47,11 @@ namespace MagicPixelEngine
                 // If the move was successful, set or clear the flag based on the direction of movement.
                 if (wasHorizontal)
                 {
-                    pixel.Data.Flags |= (uint)PixelFlags.LastMovementHorizontal;
+                    pixel.Data.Flags |= (uint)PixelFlags.LastMoveHorizontal;
                 }
                 else
                 {
-                    pixel.Data.Flags &= ~(uint)PixelFlags.LastMovementHorizontal;
+                    pixel.Data.Flags &= ~(uint)PixelFlags.LastMoveHorizontal;
                 }
                 return true;
             }

@@ -341,7 +341,7 @@ public partial class Brush : Node2D
                         // The cooldown starts only when the spawn returned an entity. A failed
                         // spawn at a blocked cell can be retried at once.
                         _explosionRemaining = _explosionCooldown;
-                        EmitSignal(SignalName.ExplosionUsed, 2f);
+                        EmitSignal(SignalName.ExplosionUsed, _explosionCooldown);
                     }
 
                     break;

@@ -58,13 +58,13 @@ public partial class DebugDrawer : Node2D
         {
             // A 512x512 world in 16-pixel cells gives 32 columns and 32 rows, so 33 lines each
             // way.
-            DrawGrid(16, 512, 512, Colors.Red);
+            DrawGrid(Globals.ChunkSize, Globals.BufferWidth, Globals.BufferHeight, Colors.Red);
         }
 
         if (_showFragBounds)
         {
             // With the cell size equal to the world size, only the outer border is drawn.
-            DrawGrid(512, 512, 512, Colors.Green);
+            DrawGrid(Globals.FragmentWidth, Globals.BufferWidth, Globals.BufferHeight, Colors.Green);
             DrawFragmentCoords();
         }
 
@@ -113,10 +113,10 @@ public partial class DebugDrawer : Node2D
 
     private void DrawDirtyRects(Color col)
     {
-        int chunkSize = 16;
+        int chunkSize = Globals.ChunkSize;
         // 512 / 16 gives 32 chunks per axis, 1024 lookups per frame.
-        int chunksPerRow = 512 / chunkSize;
-        int chunksPerCol = 512 / chunkSize;
+        int chunksPerRow = Globals.BufferWidth / chunkSize;
+        int chunksPerCol = Globals.BufferHeight / chunkSize;
 
         for (int cx = 0; cx < chunksPerRow; cx++)
         {

@@ -222,7 +222,7 @@ public static class LevelSpawner
 
                     // respeitar UseTexture via flag (bit 18)
                     if (!useTextureFlag)
-                        mp.Data.Flags |= 262144u;
+                        mp.Data.Flags |= (uint)PixelFlags.NoTexture;
 
                     // With this off, the factory's default color stays.
                     if (tintFromTexture)

@@ -35,10 +35,10 @@ namespace MagicPixelEngine
         {
             _buffer = buffer;
             ChunkCoords = new Vector2I(chunkIndexX, chunkIndexY);
-            _minX = chunkIndexX * 16;
-            _minY = chunkIndexY * 16;
-            _maxX = _minX + 16 - 1;
-            _maxY = _minY + 16 - 1;
+            _minX = chunkIndexX * Globals.ChunkSize;
+            _minY = chunkIndexY * Globals.ChunkSize;
+            _maxX = _minX + Globals.ChunkSize - 1;
+            _maxY = _minY + Globals.ChunkSize - 1;
             ResetDirtyRect();
         }
 
@@ -207,7 +207,7 @@ namespace MagicPixelEngine
 
         public Rect2 GetBounds()
         {
-            return new Rect2(_minX, _minY, 16, 16);
+            return new Rect2(_minX, _minY, Globals.ChunkSize, Globals.ChunkSize);
         }
 
     }

@@ -43,7 +43,7 @@ public partial class Fragment : Node2D
         // partly initialised.
         if (fx < 0 || fy < 0) throw new System.ArgumentOutOfRangeException($"Fragment indices must be non-negative: {fx}, {fy}");
 
-        const int CHUNK_SIDE = 32;
+        const int CHUNK_SIDE = Globals.ChunksPerFragment;
         _chunks  = new Chunk[CHUNK_SIDE, CHUNK_SIDE];
 
         // Global chunk index of this fragment's first chunk, e.g. fragment (2,1) starts at chunk
@@ -127,16 +127,16 @@ public partial class Fragment : Node2D
         if (!_isLoaded) return;
         // Integer division truncates toward zero, so negative world coordinates map to chunk 0
         // rather than -1; the local range check below only filters indices outside this fragment.
-        int chunkX = wx / 16;
-        int chunkY = wy / 16;
+        int chunkX = wx / Globals.ChunkSize;
+        int chunkY = wy / Globals.ChunkSize;
 
         // Global chunk base converted to local chunk index
-        int localChunkX = chunkX - FragmentCoords.X * 32;
-        int localChunkY = chunkY - FragmentCoords.Y * 32;
+        int localChunkX = chunkX - FragmentCoords.X * Globals.ChunksPerFragment;
+        int localChunkY = chunkY - FragmentCoords.Y * Globals.ChunksPerFragment;
 
         // Casting to uint turns negative values into large numbers, so one comparison checks both
         // bounds.
-        if ((uint)localChunkX < 32u && (uint)localChunkY < 32u)
+        if ((uint)localChunkX < Globals.ChunksPerFragment && (uint)localChunkY < Globals.ChunksPerFragment)
             _chunks[localChunkX, localChunkY].MarkDirty(wx, wy);
     }
 
@@ -145,7 +145,7 @@ public partial class Fragment : Node2D
     public Chunk GetChunk(int localChunkX, int localChunkY)
     {
         // Out-of-range local indices return null rather than throwing.
-        if ((uint)localChunkX >= 32u || (uint)localChunkY >= 32u) return null;
+        if ((uint)localChunkX >= Globals.ChunksPerFragment || (uint)localChunkY >= Globals.ChunksPerFragment) return null;
         return _chunks[localChunkX, localChunkY];
     }
 
@@ -173,7 +173,7 @@ public partial class Fragment : Node2D
     /// <summary>Iterate over all chunks inside this fragment.</summary>
     public IEnumerable<Chunk> GetAllChunks()
     {
-        int count = 32;
+        int count = Globals.ChunksPerFragment;
         for (int cx = 0; cx < count; cx++)
             for (int cy = 0; cy < count; cy++)
                 yield return _chunks[cx, cy];

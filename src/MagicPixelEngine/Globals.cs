@@ -21,7 +21,7 @@ namespace MagicPixelEngine
 		/// Masking wraps negatives too, e.g. -1 &amp; 511 = 511 and 512 &amp; 511 = 0.
 		/// </summary>
 		public const int FragmentMask = (1 << FragmentShift) - 1; // 511
-		public const int ChunksPerFragment = 512 / ChunkSize; // 32
+		public const int ChunksPerFragment = FragmentWidth / ChunkSize; // 32
 		/// <summary>
 		/// With fragments equal to the buffer these are both 1.
 		/// </summary>

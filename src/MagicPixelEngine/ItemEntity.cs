@@ -36,7 +36,7 @@ namespace MagicPixelEngine
                 _paths.Recipes.TryGetValue(rgb, out var r);
                 var p = MagicPixelFactory.Make(r?.Material ?? MaterialType.STATIC);
                 p.Data.GroupId = id;
-                p.Data.Flags |= 8192u;
+                p.Data.Flags |= (uint)PixelFlags.IsSpritePixel;
                 p.Data.StackingOrder = stackOrder;
                 // (-1, -1) marks an entry as not yet placed in the buffer; MoveCharacterOneStep
                 // skips detaching such entries.

@@ -70,7 +70,7 @@ public abstract partial class PixelSpriteBase : Entity
 			var material = _paths.Recipes.TryGetValue(rgb, out var recipe) && recipe != null ? recipe.Material : MaterialType.STATIC;
 			var pix = MagicPixelFactory.Make(material);
 			pix.Data.GroupId = groupId;
-			pix.Data.Flags |= 8192u;
+			pix.Data.Flags |= (uint)PixelFlags.IsSpritePixel;
 			
 			// Set stacking order (Z-depth priority)
 			pix.Data.StackingOrder = stackOrder;

@@ -76,9 +76,9 @@ public partial class Simulation : Node
 
         DirtyTracker = new DirtyPixelTracker();
 
-        // 512 matches the hard-coded 512-pixel strip size used by Slide and StreamManager. The
+        // The buffer is one fragment, the step by which Slide and StreamManager move. Its
         // size must be a power of two.
-        Buffer = new SlidingBuffer(DirtyTracker, width: 512, height: 512, startWX: 0, startWY: 0);
+        Buffer = new SlidingBuffer(DirtyTracker, width: Globals.BufferWidth, height: Globals.BufferHeight, startWX: 0, startWY: 0);
 
         _renderer = new PixelRenderer(Buffer, DirtyTracker);
         EntityManager = new EntityManager(this);

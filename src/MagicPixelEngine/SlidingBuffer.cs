@@ -53,7 +53,7 @@ public sealed class SlidingBuffer
     /// <param name="startWX">Initial world-space origin X.</param>
     /// <param name="startWY">Initial world-space origin Y.</param>
     /// <exception cref="ArgumentException">Thrown when width or height is not a power of two.</exception>
-    public SlidingBuffer(DirtyPixelTracker tracker, int width = 512, int height = 512, int startWX = 0, int startWY = 0)
+    public SlidingBuffer(DirtyPixelTracker tracker, int width = Globals.BufferWidth, int height = Globals.BufferHeight, int startWX = 0, int startWY = 0)
     {
         _tracker = tracker ?? throw new ArgumentNullException(nameof(tracker));
 
@@ -211,11 +211,11 @@ public sealed class SlidingBuffer
     {
         // Both values are measured in 512-pixel units. The slide is always a multiple of 512, so
         // the origin stays on a fragment boundary and Slide clears whole strips.
-        int dxChunks = (wx >> 9) - (_originX >> 9);
-        int dyChunks = (wy >> 9) - (_originY >> 9);
+        int dxFragments = (wx >> Globals.FragmentShift) - (_originX >> Globals.FragmentShift);
+        int dyFragments = (wy >> Globals.FragmentShift) - (_originY >> Globals.FragmentShift);
 
-        if (dxChunks != 0 || dyChunks != 0)
-            Slide(dxChunks * 512, dyChunks * 512);
+        if (dxFragments != 0 || dyFragments != 0)
+            Slide(dxFragments * Globals.FragmentWidth, dyFragments * Globals.FragmentHeight);
 
         return InBounds(wx, wy);
     }

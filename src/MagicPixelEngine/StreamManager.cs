@@ -30,8 +30,8 @@ public sealed class StreamManager
 
         // An arithmetic shift floors toward negative infinity, so X = -1 gives fragment -1. Each
         // fragment spans 512 world pixels.
-        int fx = focusWorldPos.X >> 9;
-        int fy = focusWorldPos.Y >> 9;
+        int fx = focusWorldPos.X >> Globals.FragmentShift;
+        int fy = focusWorldPos.Y >> Globals.FragmentShift;
         var newCentre = new Vector2I(fx, fy);
 
         if (newCentre == _centre)
@@ -115,7 +115,7 @@ public sealed class StreamManager
     }
 
     /// <summary>
-    /// Shifts the Simulation buffer by 512-pixel chunks to keep the physics grid
+    /// Shifts the Simulation buffer by 512-pixel fragments to keep the physics grid
     /// aligned and wrapped around the player's focus point.
     /// </summary>
     public void EnsureBufferCoversFocus(Vector2I focusWorldPos)

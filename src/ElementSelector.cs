@@ -218,9 +218,9 @@ public partial class ElementSelector : Control
     private void SelectMaterial(MaterialType material)
     {
         // An unknown material falls back to the first grid tile, so a tile is still pressed.
-        if (_materialButtons.TryGetValue(material, out var b))
+        if (_materialButtons.TryGetValue(material, out var btn))
         {
-            b.ButtonPressed = true;
+            btn.ButtonPressed = true;
             return;
         }
         // fallback

@@ -84,8 +84,8 @@ public sealed class ParticlePathSet
                 
                 // A colour found in several sections shares one track dictionary, so a later
                 // section overwrites animations of the same name.
-                if (!Tracks.TryGetValue(rgb, out var curRgb))
-                    Tracks[rgb] = curRgb = new Dictionary<string, Vector2I?[]>();
+                if (!Tracks.TryGetValue(rgb, out var colourTracks))
+                    Tracks[rgb] = colourTracks = new Dictionary<string, Vector2I?[]>();
 
                 // Every colour gets an array for every animation, left all null when the JSON has
                 // no frames for it.
@@ -95,18 +95,18 @@ public sealed class ParticlePathSet
 
                     // Ranges are inclusive: (10, 14) gives 5 slots, and frame 12 lands at index 2;
                     // a frame outside the range throws.
-                    var tmp = new Vector2I?[stop - start + 1];
+                    var framePositions = new Vector2I?[stop - start + 1];
                     if (colProp.Value.TryGetProperty(name, out var seq))
                     {
-                        foreach (var se in seq.EnumerateArray())
+                        foreach (var frameEntry in seq.EnumerateArray())
                         {
-                            int id = se[0].GetInt32();
-                            var pos = se[1];
-                            tmp[id - start] =
+                            int frame = frameEntry[0].GetInt32();
+                            var pos = frameEntry[1];
+                            framePositions[frame - start] =
                                 new Vector2I(pos[0].GetInt32(), pos[1].GetInt32());
                         }
                     }
-                    curRgb[name] = tmp;
+                    colourTracks[name] = framePositions;
                 }
 
                 // Recipe is optional and only read for particle_paths

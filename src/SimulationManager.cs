@@ -150,9 +150,9 @@ public partial class SimulationManager : Node
                     int my = Mathf.Clamp((int)(normY * maskHeight), 0, maskHeight - 1);
 
                     // If pixel alpha > 0.5 => valid
-                    Color pixeli = maskImage.GetPixel(mx, my);
+                    Color maskPixel = maskImage.GetPixel(mx, my);
                     // Strictly greater: alpha of exactly 0.5 counts as not playable.
-                    _validityGrid[wx, wy] = (pixeli.A > 0.5f);
+                    _validityGrid[wx, wy] = (maskPixel.A > 0.5f);
                 }
             }
             GD.Print("Validity grid computed from device-specific mask.");

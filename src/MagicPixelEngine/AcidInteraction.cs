@@ -27,9 +27,9 @@ public class AcidInteraction : IPixelInteraction
 
                 if (result == ActionResult.Consumed)
                 {
-                    var pixel2 = MagicPixelFactory.Make(MaterialType.STEAM);
-                    pixel2.Data.Color = colSave;
-                    PixelPlacer.TryPlace(pixel2, buffer, x, y);
+                    var steamPixel = MagicPixelFactory.Make(MaterialType.STEAM);
+                    steamPixel.Data.Color = colSave;
+                    PixelPlacer.TryPlace(steamPixel, buffer, x, y);
 
                     // Randomly consume the acid itself as well
                     if (GD.Randf() < 0.5f)

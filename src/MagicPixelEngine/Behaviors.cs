@@ -101,7 +101,7 @@ namespace MagicPixelEngine
 			
 			int primary = pixel.Data.StateParam; // Velocidade escolhida
 			// Gas spreads sideways one cell faster than its StateParam.
-			int altcond = System.Math.Max(1, primary + 1);
+			int alt = System.Math.Max(1, primary + 1);
 
 			// O Gas sobe aleatoriamente no eixo X e lateralmente
 			int varianceUp = 1 + Godot.GD.RandRange(0, 1);
@@ -127,14 +127,14 @@ namespace MagicPixelEngine
 			if (Godot.GD.Randf() < 0.5f)
 			{
 				// Tenta Left então Right
-				if (MovementLogic.MoveStep(pixel, buffer, altcond, MovementLogic.Orientation.Left, x, y)) return true;
-				if (MovementLogic.MoveStep(pixel, buffer, altcond, MovementLogic.Orientation.Right, x, y)) return true;
+				if (MovementLogic.MoveStep(pixel, buffer, alt, MovementLogic.Orientation.Left, x, y)) return true;
+				if (MovementLogic.MoveStep(pixel, buffer, alt, MovementLogic.Orientation.Right, x, y)) return true;
 			}
 			else 
 			{
 				// Tenta Right então Left
-				if (MovementLogic.MoveStep(pixel, buffer, altcond, MovementLogic.Orientation.Right, x, y)) return true;
-				if (MovementLogic.MoveStep(pixel, buffer, altcond, MovementLogic.Orientation.Left, x, y)) return true;
+				if (MovementLogic.MoveStep(pixel, buffer, alt, MovementLogic.Orientation.Right, x, y)) return true;
+				if (MovementLogic.MoveStep(pixel, buffer, alt, MovementLogic.Orientation.Left, x, y)) return true;
 			}
 
 			return false;

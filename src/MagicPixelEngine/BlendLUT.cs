@@ -34,12 +34,12 @@ namespace MagicPixelEngine
             var allReactions = DefineInteractions();
 
             // Apply the defined recipes to the table.
-            foreach (var (a, b, result) in allReactions)
+            foreach (var (materialA, materialB, result) in allReactions)
             {
                 // Both orders are written, so swapping the arguments gives the same result. A
                 // later recipe for the same pair overwrites an earlier one.
-                _table[(byte)a, (byte)b] = result;
-                _table[(byte)b, (byte)a] = result; // Ensure the reaction is symmetric.
+                _table[(byte)materialA, (byte)materialB] = result;
+                _table[(byte)materialB, (byte)materialA] = result; // Ensure the reaction is symmetric.
             }
         }
 
@@ -54,9 +54,9 @@ namespace MagicPixelEngine
         /// Defines a list of all material interactions and their outcomes.
         /// ORDER IS IMPORTANT: If the same combination appears more than once, the later entry overwrites the earlier one.
         /// </summary>
-        private static List<(MaterialType hot, MaterialType cold, MaterialType result)> DefineInteractions()
+        private static List<(MaterialType materialA, MaterialType materialB, MaterialType result)> DefineInteractions()
         {
-            return new List<(MaterialType hot, MaterialType cold, MaterialType result)>
+            return new List<(MaterialType materialA, MaterialType materialB, MaterialType result)>
             {
                 // Blood and Water blend into a single material.
                 (MaterialType.BLOOD, MaterialType.WATER, MaterialType.ALCOHOL),

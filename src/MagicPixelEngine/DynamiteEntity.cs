@@ -165,8 +165,8 @@ public partial class DynamiteEntity : Entity
     // =========================================================================
     public override void Update()
     {
-        foreach (var je in _pixels)
-            if (je.Value.Pixel.Data.Temperature > 100) { Explode(); return; }
+        foreach (var pair in _pixels)
+            if (pair.Value.Pixel.Data.Temperature > 100) { Explode(); return; }
 
         RefreshGroundedState();
 

@@ -42,10 +42,10 @@ public static class FreezingInteractor
 			if (!SimulationManager.InBounds(nx, ny)) continue;
 
 			// 2) garante que não é vazio
-			var _cellView = buffer.At(nx, ny);
-			if (_cellView.IsEmpty) continue;
+			var cell = buffer.At(nx, ny);
+			if (cell.IsEmpty) continue;
 
-			MagicPixel target = _cellView.Pixel;
+			MagicPixel target = cell.Pixel;
 			if (target == null) continue;
 
 			// Transfere apenas se a diferença de temperatura for positiva (vizinho mais quente)

@@ -170,8 +170,8 @@ public static class HeatSourceInteractor
 			&& neighbor.Data.Temperature >= MeltableCatalog.GetMeltingPoint(neighbor.Data.Material))
 		{
 			// Muta o vizinho para o material derretido.
-			MaterialType meltable = MeltableCatalog.GetMeltedMaterial(neighbor.Data.Material);
-			var action = new MutateAction(neighbor, buffer, nx, ny, meltable);
+			MaterialType meltedMaterial = MeltableCatalog.GetMeltedMaterial(neighbor.Data.Material);
+			var action = new MutateAction(neighbor, buffer, nx, ny, meltedMaterial);
 			action.Execute();
 		}
 	}

@@ -38,10 +38,10 @@ public class LiquidOnSolidInteraction : IPixelInteraction
                 actor.Child.Data.Temperature -= evapTemp; 
                 
                 // Destroy the water actor, placing Steam there.
-                var destroyFire = new DestroyAction(buffer, x, y, actor);
+                var destroyLiquid = new DestroyAction(buffer, x, y, actor);
                 // Steam is placed only if the liquid was actually removed; otherwise control falls
                 // through to the solid check below.
-                if (destroyFire.Execute() == ActionResult.Consumed)
+                if (destroyLiquid.Execute() == ActionResult.Consumed)
                 {
                     PixelPlacer.TryPlace(MagicPixelFactory.Make(steamType), buffer, x, y);
                     return InteractionResult.Consumed;

@@ -55,10 +55,10 @@ public class MagicPixel
         // Execute all action behaviors and keep the largest delay among them, with a min of 1
         foreach (var behavior in Behaviors)
         {
-            if (behavior is IActionBehavior timeSens)
+            if (behavior is IActionBehavior actionBehavior)
             {
-                needsDirty |= timeSens.ExecuteAction(this, buffer, x, y);
-                var delay = timeSens.GetActionDelay(this, buffer, x, y);
+                needsDirty |= actionBehavior.ExecuteAction(this, buffer, x, y);
+                var delay = actionBehavior.GetActionDelay(this, buffer, x, y);
                 if (delay > actionsDelay) actionsDelay = delay;
             }
         }

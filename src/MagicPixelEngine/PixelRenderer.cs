@@ -341,12 +341,12 @@ namespace MagicPixelEngine
             // and child alpha 0.6 give contrib 0.3 and total coverage 0.8.
             for (var overdraw = cell.Pixel.Child; overdraw is not null && alpha < 1f; overdraw = overdraw.Child)
             {
-                var o = overdraw.Data.Color.A;
+                var overdrawAlpha = overdraw.Data.Color.A;
                 // Fully transparent layers add nothing and would leave alpha unchanged, so they
                 // are skipped.
-                if (o <= 0f) continue;
+                if (overdrawAlpha <= 0f) continue;
 
-                float contrib = o * (1f - alpha);
+                float contrib = overdrawAlpha * (1f - alpha);
                 col.R += overdraw.Data.Color.R * contrib;
                 col.G += overdraw.Data.Color.G * contrib;
                 col.B += overdraw.Data.Color.B * contrib;

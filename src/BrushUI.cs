@@ -40,7 +40,6 @@ public partial class BrushUI : PanelContainer
         _preset16 = GetNode<Button>("VBox/Presets/Preset16");
         _preset32 = GetNode<Button>("VBox/Presets/Preset32");
         
-        _brushFormatSelector.GetPopup();
         _brushFormatSelector.Clear();
         // The enum value is used as the item id, so the selected id casts straight back to
         // BrushFormat.

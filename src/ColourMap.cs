@@ -15,7 +15,7 @@ public sealed class ColourMap
         var texture = GD.Load<Texture2D>(imagePath);
         if (texture == null) throw new ArgumentException($"Could not load image at {imagePath}");
 
-        var img = (Image)texture.GetImage();
+        var img = texture.GetImage();
         if (img == null) throw new ArgumentException($"Could not get image data from texture at {imagePath}");
 
         if (img.GetHeight() != 2)

@@ -22,13 +22,8 @@ public partial class IconMaker : Node
         var vp = new SubViewport();
         var baseSize = baseTex.GetSize();
         
-        // Criando e convertendo os valores manualmente
-        // Isto garante que o compilador veja o tipo exato que ele está procurando
-        Vector2 size = baseSize;
         // Fractional texture sizes are truncated, e.g. 31.8 becomes 31.
-        Vector2I size_int = new Vector2I((int)size.X, (int)size.Y);
-        
-        vp.Size = size_int;
+        vp.Size = new Vector2I((int)baseSize.X, (int)baseSize.Y);
         vp.TransparentBg = true;
 
         var sprite = new Sprite2D { Texture = baseTex, Centered = false };

@@ -23,9 +23,7 @@ public class AcidInteraction : IPixelInteraction
                 // look.
                 var colSave = actor.Child.Data.Color;
                 var destroyAction = new DestroyAction(buffer, x, y, actor.Child);
-                var result = destroyAction.Execute();
-
-                if (result == ActionResult.Consumed)
+                if (destroyAction.Execute() == ActionResult.Consumed)
                 {
                     var steamPixel = MagicPixelFactory.Make(MaterialType.STEAM);
                     steamPixel.Data.Color = colSave;

@@ -152,8 +152,7 @@ public partial class DynamiteEntity : Entity
                 // centre leans toward the lower-right.
                 Vector2I localOffset   = new Vector2I(x - width / 2, y - height / 2) + spawnOffset;
                 Vector2I bufferPos     = this.position + localOffset;
-                var      localPixelInfo = new LocalPixelEntry(newPixel, bufferPos, localOffset, order++);
-                pixelsToCreate.Add(localPixelInfo);
+                pixelsToCreate.Add(new LocalPixelEntry(newPixel, bufferPos, localOffset, order++));
                 _originalLocalSet.Add(localOffset);
             }
         }

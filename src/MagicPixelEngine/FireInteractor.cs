@@ -79,7 +79,7 @@ public static class FireInteractor
 		var baseColor = flameProps.Palette[0];
 		var endColor = flameProps.Palette[flameProps.Palette.Count - 1];
 		
-		var randomColor = baseColor.Lerp(endColor, (float)GD.Randf());
+		var randomColor = baseColor.Lerp(endColor, GD.Randf());
 		firePixel.Data.Color = firePixel.Data.Color.Lerp(randomColor, 0.4f);
 
 		// 3) Se o combustível foi totalmente consumido, troca pelo resíduo

@@ -1,4 +1,3 @@
-// File: Scripts/MagicPixelEngine/Buffers/HapticsEventBus.cs
 using System;
 using System.Runtime.CompilerServices;
 
@@ -16,7 +15,7 @@ namespace MagicPixelEngine
 		/// <summary>
 		/// Stored as an int so it can be updated with Interlocked operations.
 		/// </summary>
-		private static int  _fireIntensityQ15; // 0–32767 representa 0.0–1.0
+		private static int  _fireIntensityQ15; // 0–32768 representa 0.0–1.0
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		private static float Clamp(float v, float min, float max)
@@ -86,12 +85,11 @@ namespace MagicPixelEngine
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		private static int FloatToQ15(float v)
 		{
-			// 0..1 -> 0..32767
+			// 0..1 -> 0..32768
 			if (v <= 0f) return 0;
 			// No upper clamp: 1.0 maps to 32768 and 1.5 to 49152, which the 1.5 cap on the
 			// consumer side allows for.
-			int q = (int)MathF.Round(v * 32768f);
-			return q;
+			return (int)MathF.Round(v * 32768f);
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -58,11 +58,8 @@ public static class HeatSourceInteractor
 					
 			if(heatSource.Data.Temperature <= freezeProps.FreezingTemperature)
 					{
-						var action =
-							new MutateAction(heatSource, buffer, x, y, 
-							freezeProps.FrozenMaterial);
-				
-						action.Execute();
+						new MutateAction(heatSource, buffer, x, y, 
+							freezeProps.FrozenMaterial).Execute();
 						
 					}
 		}
@@ -136,8 +133,7 @@ public static class HeatSourceInteractor
 			{
 				// Evaporating costs the fire the evaporation temperature.
 				heatSource.Data.Temperature -= temp;
-				var action = new MutateAction(neighbor, buffer, nx, ny, gasResult);
-				action.Execute();
+				new MutateAction(neighbor, buffer, nx, ny, gasResult).Execute();
 			}
 			else
 			{
@@ -162,8 +158,7 @@ public static class HeatSourceInteractor
 				&& neighbor.Data.Temperature >= EvaporableCatalog.GetEvaporationTemperature(neighbor.Data.Material))
 		{
 			MaterialType gasResult = EvaporableCatalog.GetEvaporatedMaterial(neighbor.Data.Material);
-			var action = new MutateAction(neighbor, buffer, nx, ny, gasResult);
-			action.Execute();
+			new MutateAction(neighbor, buffer, nx, ny, gasResult).Execute();
 		}
 		// Caso 4: Fusão
 		else if (neighbor.HasFlag(PixelFlags.IsMeltable)
@@ -171,8 +166,7 @@ public static class HeatSourceInteractor
 		{
 			// Muta o vizinho para o material derretido.
 			MaterialType meltedMaterial = MeltableCatalog.GetMeltedMaterial(neighbor.Data.Material);
-			var action = new MutateAction(neighbor, buffer, nx, ny, meltedMaterial);
-			action.Execute();
+			new MutateAction(neighbor, buffer, nx, ny, meltedMaterial).Execute();
 		}
 	}
 }

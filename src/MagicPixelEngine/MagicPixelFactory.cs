@@ -182,7 +182,7 @@ public static class MagicPixelFactory
 		var endC  = flameProps.Palette[flameProps.Palette.Count - 1];
 		// Fire pixels start at a random point between the first and last palette colors, for
 		// example t = 0.5 gives the midpoint.
-		data.Color = baseC.Lerp(endC, (float)GD.Randf());
+		data.Color = baseC.Lerp(endC, GD.Randf());
 	}
 	else
 	{

@@ -44,8 +44,8 @@ public static class VelocityMovement
 
         // Clamping the endpoint keeps the line inside the grid; a velocity pointing past an edge
         // stops at the border cell.
-        int endX = Math.Clamp(x + vx, 0, (int)Globals.SimulationWidth - 1);
-        int endY = Math.Clamp(y + vy, 0, (int)Globals.SimulationHeight - 1);
+        int endX = Math.Clamp(x + vx, 0, Globals.SimulationWidth - 1);
+        int endY = Math.Clamp(y + vy, 0, Globals.SimulationHeight - 1);
 
         bool moved   = false;
         int curX     = x;

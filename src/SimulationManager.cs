@@ -3,8 +3,7 @@ using MagicPixelEngine;
 using System;
 
 /// <summary>
-/// Optimized singleton manager for the simulation, with performance improvements
-/// for Godot 4 and clarity in device-based validation.
+/// Singleton manager for the simulation, with device-based validation.
 /// </summary>
 public partial class SimulationManager : Node
 {

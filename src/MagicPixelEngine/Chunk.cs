@@ -42,7 +42,7 @@ namespace MagicPixelEngine
             ResetDirtyRect();
         }
 
-        #region Core Rotation Methods
+        #region Dirty Rect Methods
 
         /// <summary>
         /// "Reset before update": Initialized before calculating dirty bounds inside the Step phase.
@@ -187,7 +187,7 @@ namespace MagicPixelEngine
                                 // 2. Disconnect the parent entity from the list; only then it becomes root.
                                 originalParent.Detach();
 
-                                // 3. Distribution via PlacementService: It merges into a target cell's parent/child structure,
+                                // 3. Distribution via PixelPlacer: It merges into a target cell's parent/child structure,
                                 // or splits into lower/upper target cells if its large and can't fit in a specific cell.
                                 PixelPlacer.TryPlace(originalParent, _buffer, currentPixel.Data.CurrentPosition.X, currentPixel.Data.CurrentPosition.Y);
                             }

@@ -22,7 +22,6 @@ public static class HeatSourceInteractor
 			(1, 1), (1, -1), (-1, 1), (-1, -1)
 	};
 
-	// O método principal, agora muito mais enxuto e focado no fluxo principal.
 	public static void Execute(MagicPixel heatSource, SlidingBuffer buffer, int x, int y)
 	{
 		for (int i = 0; i < RANDOM_NEIGHBORS_TO_CHECK; i++)
@@ -69,7 +68,6 @@ public static class HeatSourceInteractor
 
 	}
 
-	// # 1: Extrai a lógica de busca do alvo para um método separado.
 	private static MagicPixel TryGetTargetPixel(SlidingBuffer buffer, int nx, int ny)
 	{
 		if (!SimulationManager.InBounds(nx, ny))
@@ -95,7 +93,6 @@ public static class HeatSourceInteractor
 		return null;
 	}
 
-	// # 2: Agrupa a lógica de interação com um vizinho válido.
 	private static void InteractWithNeighbor(MagicPixel heatSource, int x, int y, MagicPixel neighbor, SlidingBuffer buffer, int nx, int ny)
 	{
 		// Primeiro, a transferência de calor.
@@ -116,7 +113,6 @@ public static class HeatSourceInteractor
 		neighbor.Data.Temperature += (short)amount;
 	}
 
-	// # 3: Separa a verificação de mudança de estado em um método dedicado.
 	private static void ApplyStateChangeFromHeat(MagicPixel heatSource, int x, int y, MagicPixel neighbor, SlidingBuffer buffer, int nx, int ny)
 	{
 		// Caso 1: Fogo derretendo ou evaporando

@@ -4,7 +4,7 @@ namespace MagicPixelEngine;
 
 /// <summary>
 /// Data adapter extracting normalized shader values from pixel data.
-/// Now static to allow direct data-only access via MagicData struct.
+/// Static, so it also reads a MagicData struct directly.
 /// </summary>
 public static class MagicPixelDataAdapter
 {

@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 namespace MagicPixelEngine
 {
     /// <summary>
-    /// Base class for pixel actions that handles immunity checks.
+    /// Base class for pixel actions.
     /// </summary>
     public abstract class BaseAction : IAction
     {
@@ -143,7 +143,7 @@ namespace MagicPixelEngine
     }
 
     /// <summary>
-    /// Join action type: the moving pixel becomes the niche of the target pixel.
+    /// Join action type: the moving pixel becomes a child of the target pixel.
     /// </summary>
     public class JoinAsChildAction : BaseAction
     {
@@ -382,7 +382,7 @@ namespace MagicPixelEngine
                 return ActionResult.Consumed;
             }
 
-            return ActionResult.Stop;   // Blend was aborted (race condition), cease interaction operations.
+            return ActionResult.Stop;   // The pair has no blend recipe, cease interaction operations.
         }
     }
 

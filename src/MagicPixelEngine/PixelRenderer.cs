@@ -146,7 +146,7 @@ namespace MagicPixelEngine
         }
 
         /// <summary>Renderiza apenas os pixels sujos para aumentar a performance.</summary>
-        public void RenderDirtyPixels() // OPTIMIZED render
+        public void RenderDirtyPixels()
         {
             // Must run before the tracker callback because it may reallocate the byte arrays when
             // the simulation size changes; the indexes below assume arrays of _w * _h * 4.
@@ -204,7 +204,7 @@ namespace MagicPixelEngine
         /// <summary>
         /// Atualiza TODAS as texturas com os buffers da frame atual (usar sempre que o buffer de pixels for alterado).
         /// </summary>
-        public void UpdateTextures() // OPTIMIZED update
+        public void UpdateTextures()
         {
             // Uploads the full buffers, not just dirty cells; bytes written by RenderDirtyPixels
             // only reach the GPU after this call.
@@ -217,7 +217,7 @@ namespace MagicPixelEngine
 
         // --- Helpers/infra ---
 
-        private void EnsureResourcesAndSize() // OPTIMIZED resize
+        private void EnsureResourcesAndSize()
         {
             int sw = Globals.SimulationWidth, sh = Globals.SimulationHeight;
 

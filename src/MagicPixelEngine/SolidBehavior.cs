@@ -92,7 +92,6 @@ namespace MagicPixelEngine
             // Calculate delay based on immersion state
             if (PixelWorldQueries.IsImmersedInSolid(buffer, x, y))
             {
-                // Unsigned multiply; a StateParam above uint.MaxValue / 5 wraps around.
                 delay *= 5; // Slow down in dense solids
             }
             if (PixelWorldQueries.IsImmersedInLiquid(buffer, x, y))

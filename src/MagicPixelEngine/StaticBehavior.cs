@@ -28,7 +28,6 @@ namespace MagicPixelEngine
 
             if (PixelWorldQueries.IsImmersedInSolid(buffer, x, y))
             {
-                // Unsigned multiply; a very large StateParam wraps around.
                 delay *= 5; // Slow down in dense solids
             }
             if (PixelWorldQueries.IsImmersedInLiquid(buffer, x, y))

@@ -17,7 +17,7 @@ public partial class IconMaker : Node
             throw new System.Exception("Base texture is null.");
 
         // The exported shader wins; the resource path is used only when none is assigned.
-        var shader = ColorizeShader ?? GD.Load<Shader>("res://shaders/colorize_luma.shader");
+        var shader = ColorizeShader ?? GD.Load<Shader>("res://shaders/colorize_luma.gdshader");
 
         var vp = new SubViewport();
         var baseSize = baseTex.GetSize();

@@ -74,7 +74,7 @@ namespace Godot
 					".png" => new CompressedTexture2D(Image.LoadFromFile(path)),
 					".wav" => AudioStream.FromWav(file),
 					".ogg" or ".mp3" => new AudioStream(),
-					".gdshader" or ".shader" => new Shader(),
+					".gdshader" => new Shader(),
 					".tres" => TextResource.Read(path, File.ReadAllText(file)),
 					_ => null
 				};

@@ -76,7 +76,7 @@ public partial class SimulationManager : Node
             : (16f / 9f);
         
         // Clamp to authored-level range [320, 512]
-        int simWidth = Mathf.Clamp(Mathf.RoundToInt(SIM_HEIGHT * screenAspect), CORE_WIDTH, MAX_SIM_WIDTH);
+        int simWidth = Mathf.Clamp(Mathf.RoundToInt(SIM_HEIGHT * screenAspect), MIN_SIM_WIDTH, MAX_SIM_WIDTH);
 
         Image maskImage = null;
 
@@ -112,13 +112,13 @@ public partial class SimulationManager : Node
         // width in the mask file name. Without a mask the safe area decides the width.
         float aspect = (bareArea.Y != 0) ? (float)bareArea.X / bareArea.Y : (16f / 9f);
         int computedWidth = Mathf.RoundToInt(SIM_HEIGHT * aspect);
-        int finalWidth = Mathf.Clamp(computedWidth, CORE_WIDTH, MAX_SIM_WIDTH);
+        int finalWidth = Mathf.Clamp(computedWidth, MIN_SIM_WIDTH, MAX_SIM_WIDTH);
 
         if (finalWidth != computedWidth)
         {
             // Shows the aspect produced a width outside 320..512. Content beyond the clamped width
             // is not simulated.
-            GD.PushWarning($"Simulation width clamped from {computedWidth} to {finalWidth} (bounds: {CORE_WIDTH}–{MAX_SIM_WIDTH}).");
+            GD.PushWarning($"Simulation width clamped from {computedWidth} to {finalWidth} (bounds: {MIN_SIM_WIDTH}–{MAX_SIM_WIDTH}).");
         }
 
         Globals.SetSimulationSize(finalWidth, SIM_HEIGHT);
